@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+
+namespace DeviceIlluminationModule.Devices
+{
+    /// <summary>
+    /// Read at user-settings load; the named preset is applied right away.
+    /// </summary>
+    public class DeviceUserSettings
+    {
+        [JsonRequired]
+        public string IlluminationSettings { get; set; } // name of settings (or null)
+    }
+}
