@@ -99,7 +99,7 @@ namespace MicroscopeCommon.Hardware
             byte[] bytes = new byte[100];
             // Drains a late reply so it is not read as the answer to the next command; its content
             // is ignored and this path always reports an error.
-            int index = connection.Receive(bytes, Utils.LF, 45000);
+            connection.Receive(bytes, Utils.LF, 45000);
 
             return "Received error response from the MCS controller.";
         }
@@ -213,7 +213,7 @@ namespace MicroscopeCommon.Hardware
         {
             // Read response from MCS controller
             byte[] bytes = new byte[100];
-            int byteIndex = connection.Receive(bytes, Utils.LF, 45000);
+            connection.Receive(bytes, Utils.LF, 45000);
             // Byte 1 is the first character after the leading marker; 67 is ASCII 'C'. Any other
             // reply closes the connection.
             if (bytes[1] != 67)
@@ -271,7 +271,7 @@ namespace MicroscopeCommon.Hardware
 
             // Read response from MCS controller
             byte[] bytes = new byte[100];
-            int byteIndex = connection.Receive(bytes, Utils.LF, 45000);
+            connection.Receive(bytes, Utils.LF, 45000);
             // The reply is only rejected when all four bytes differ, because the checks are joined
             // with &&.
             if (bytes[1] != 80

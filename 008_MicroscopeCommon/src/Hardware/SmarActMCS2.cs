@@ -8,17 +8,6 @@ using System.Windows;
 namespace MicroscopeCommon.Hardware
 {
     /// <summary>
-    /// Different errors in this class
-    /// </summary>
-    public enum SmarActError
-    {
-        None,
-        WaitingError,
-        MoveError,
-        TimeOutError
-    }
-
-    /// <summary>
     /// Drives the newer controller through the SmarActCTL library. Positions and speeds are scaled
     /// by 1000 between the caller's units and the device's.
     /// </summary>

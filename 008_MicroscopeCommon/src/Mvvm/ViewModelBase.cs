@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 
 namespace MicroscopeCommon.Mvvm
@@ -104,6 +105,14 @@ namespace MicroscopeCommon.Mvvm
             // validation, even when the value is unchanged.
             storageVariable = setValue;
             OnPropertyChanged(propertyName);
+        }
+
+        /// <summary>
+        /// Same as the overload above, with the property name taken from the caller.
+        /// </summary>
+        protected void SetProperty<T>(ref T storageVariable, T setValue, [CallerMemberName] string propertyName = null)
+        {
+            SetProperty(propertyName, ref storageVariable, setValue);
         }
 
         /// <summary>
