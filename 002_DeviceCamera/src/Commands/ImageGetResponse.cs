@@ -10,7 +10,7 @@ namespace DeviceCamera.Commands
         /// Builds a response holding the requested region as Base64, or a failure with empty data
         /// when the region does not fit the image. Pixels are two bytes each.
         /// </summary>
-        public ImageGetResponse(byte[] imageData, ImageData.ImageSize imageSize, ImageGetCommand getImageCommand) : base(null)
+        public ImageGetResponse(byte[] imageData, ImageData.ImageSize imageSize, ImageGetCommand getImageCommand) : base((string)null)
         {
             // fill in undefined arguments with default size
 

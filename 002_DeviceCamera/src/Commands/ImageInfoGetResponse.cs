@@ -10,7 +10,7 @@ namespace DeviceCamera.Commands
     /// </summary>
     public class ImageInfoGetResponse : ResponseGeneric
     {
-        public ImageInfoGetResponse(ImageBuffer imageBuffer, double numericalAperture) : base(null)
+        public ImageInfoGetResponse(ImageBuffer imageBuffer, double numericalAperture) : base((string)null)
         {
             // With an empty buffer, size and metadata are never read, so every field keeps its
             // default of 0 or null.

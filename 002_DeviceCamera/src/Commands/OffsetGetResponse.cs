@@ -5,7 +5,7 @@ namespace DeviceCamera.Commands
 {
     public class OffsetGetResponse : ResponseGeneric
     {
-        public OffsetGetResponse(int offsetX, int offsetY) : base(null)
+        public OffsetGetResponse(int offsetX, int offsetY) : base((string)null)
         {
             OffsetX = offsetX;
             OffsetY = offsetY;

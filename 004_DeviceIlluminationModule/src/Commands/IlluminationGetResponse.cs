@@ -16,7 +16,7 @@ namespace DeviceIlluminationModule.Commands
         /// <summary>
         /// Copies all five axes under the settings lock so the reply is one consistent alignment.
         /// </summary>
-        public IlluminationGetResponse(IlluminationSettingsModel settings) : base(null)
+        public IlluminationGetResponse(IlluminationSettingsModel settings) : base((string)null)
         {
             settings.Lock();
             Name = settings.Name;
@@ -31,7 +31,7 @@ namespace DeviceIlluminationModule.Commands
         /// Builds a reply from explicit values without touching any settings model or lock.
         /// </summary>
         public IlluminationGetResponse(string name,
-            double translationX, double rotationX, double translationY, double translationZ, double rotationZ) : base(null)
+            double translationX, double rotationX, double translationY, double translationZ, double rotationZ) : base((string)null)
         {
             Name = name;
             TranslationX = translationX;

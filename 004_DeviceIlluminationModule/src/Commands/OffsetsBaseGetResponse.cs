@@ -11,7 +11,7 @@ namespace DeviceIlluminationModule.Commands
     /// </summary>
     public class OffsetsBaseGetResponse : ResponseGeneric
     {
-        public OffsetsBaseGetResponse(List<OffsetsBase> offsetsBase) : base(null)
+        public OffsetsBaseGetResponse(List<OffsetsBase> offsetsBase) : base((string)null)
         {
             // Stores the caller's list reference; later changes to that list show in the reply.
             OffsetsBase = offsetsBase;

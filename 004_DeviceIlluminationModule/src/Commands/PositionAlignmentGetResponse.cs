@@ -13,7 +13,7 @@ namespace DeviceIlluminationModule.Commands
         /// <summary>
         /// Snapshot of the model taken under its lock, so all three values are mutually consistent.
         /// </summary>
-        public PositionAlignmentGetResponse(PositionAlignmentSettingsModel settings) : base(null)
+        public PositionAlignmentGetResponse(PositionAlignmentSettingsModel settings) : base((string)null)
         {
             settings.Lock();
             Name = settings.Name;

@@ -8,7 +8,7 @@ namespace DevicePhotomanipulation.Commands
         /// <summary>
         /// A null message marks the response as a success that carries the offsets.
         /// </summary>
-        public OffsetsBaseGetResponse(OffsetsBase offsetsBase) : base(null) //no error message, it is command response
+        public OffsetsBaseGetResponse(OffsetsBase offsetsBase) : base((string)null) //no error message, it is command response
         {
             OffsetsBase = offsetsBase;
         }

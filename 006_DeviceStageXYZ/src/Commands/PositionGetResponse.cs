@@ -8,7 +8,7 @@ namespace DeviceStageXYZ.Commands
         /// <summary>
         /// Copies all fields under the lock so the reply is one consistent snapshot.
         /// </summary>
-        public PositionGetResponse(PositionSettingsModel settings) : base(null)
+        public PositionGetResponse(PositionSettingsModel settings) : base((string)null)
         {
             settings.Lock();
             Name = settings.Name;

@@ -5,7 +5,7 @@ namespace DeviceStageXYZ.Commands
 {
     public class PositionNamesGetResponse : ResponseGeneric
     {
-        public PositionNamesGetResponse(List<string> positions) : base(null)
+        public PositionNamesGetResponse(List<string> positions) : base((string)null)
         {
             this.Names = positions;
         }

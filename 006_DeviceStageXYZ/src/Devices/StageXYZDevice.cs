@@ -80,7 +80,7 @@ namespace DeviceStageXYZ.Devices
 					this.CurrentPosition = null;
 					this.CurrentZStack = null;
 					this.CurrentPlane = null;
-					return new ResponseGeneric(null).ToJsonString();
+					return new ResponseGeneric((string)null).ToJsonString();
 				}
 				case "PositionGet": {
 					PositionGetCommand cmd;
@@ -114,7 +114,7 @@ namespace DeviceStageXYZ.Devices
 					// The command is applied only after every coordinate it supplies has passed
 					// validation.
 					cmd.SetPosition(position);
-					return new ResponseGeneric(null).ToJsonString();
+					return new ResponseGeneric((string)null).ToJsonString();
 				}
 				default: {
 					return base.ExecuteJsonCommand(command);
@@ -233,6 +233,7 @@ namespace DeviceStageXYZ.Devices
 					closestPositionName = item.Name;
 				}
 			}
+			if (closestPositionName != null) distance = closestDistance;
 			return closestPositionName;
 		}
 
@@ -594,7 +595,7 @@ namespace DeviceStageXYZ.Devices
 
 		public DeviceResult BeginMoveZ(String position, String zstack, int plane) {
 			return base.BeginInvokeDeviceCommand<DeviceResult>(() => {
-				return this.DeviceMove(position, zstack, plane);
+				return this.DeviceMoveZ(position, zstack, plane);
 			}, "MoveZ");
 		}
 

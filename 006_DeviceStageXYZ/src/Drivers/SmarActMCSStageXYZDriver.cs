@@ -246,7 +246,7 @@ namespace DeviceStageXYZ.Drivers
             }
             else
             {
-                return "The filter wheel device is not connected.";
+                return "The stage device is not connected.";
             }
         }
         #endregion

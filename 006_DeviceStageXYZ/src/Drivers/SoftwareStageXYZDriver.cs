@@ -111,7 +111,7 @@ namespace DeviceStageXYZ.Drivers
             }
             else
             {
-                return new DriverResult("The filter wheel device is not connected.");
+                return new DriverResult("The stage device is not connected.");
             }
         }
 
@@ -198,7 +198,7 @@ namespace DeviceStageXYZ.Drivers
                 x=0;
                 y=0;
                 z=0;
-                return new DriverResult("The filter wheel device is not connected.");
+                return new DriverResult("The stage device is not connected.");
             }
         }
 
@@ -214,7 +214,7 @@ namespace DeviceStageXYZ.Drivers
             }
             else
             {
-                return "The filter wheel device is not connected.";
+                return "The stage device is not connected.";
             }
         }
     }

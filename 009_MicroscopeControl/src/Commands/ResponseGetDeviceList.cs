@@ -10,7 +10,7 @@ namespace MicroscopeControl.Commands
         /// A successful response passes a null error to the base; the two lists are kept as given,
         /// so index i of each describes the same device.
         /// </summary>
-        public ResponseGetDeviceList(List<string> deviceNames, List<string> deviceTypes) : base(null)
+        public ResponseGetDeviceList(List<string> deviceNames, List<string> deviceTypes) : base((string)null)
         {
             DeviceNames = deviceNames;
             DeviceTypes = deviceTypes;

@@ -37,7 +37,7 @@ namespace MicroscopeControl.Devices
             switch (commandName)
             {
                 case "Ping":
-                    return new ResponseGeneric(null).ToJsonString();
+                    return new ResponseGeneric((string)null).ToJsonString();
                     
 
                 case "GetDeviceList":

@@ -16,7 +16,7 @@ namespace SchedulerBasic.Commands
         /// <param name="position">XYZ position of stage before pause</param>
         /// <param name="timePoint">Time point of the current time point</param>
         /// <param name="timeout">Wait for pause timeout</param>
-        public ResponseWaitForPause(string position, int timePoint, bool timeout) : base(null)
+        public ResponseWaitForPause(string position, int timePoint, bool timeout) : base((string)null)
         {
             // Passing null to the base marks this as a response without an error.
             TimePoint = timePoint;
