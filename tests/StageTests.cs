@@ -45,7 +45,7 @@ namespace Tests
 
         private JObject Execute(string command)
         {
-            return JObject.Parse(stage.ExecuteJsonCommand("{\"ComponentName\":\"Stage\"," + command.Substring(1)));
+            return TestFolder.Execute(stage, command);
         }
 
         private double[] DriverPosition()

@@ -14,7 +14,7 @@ namespace DeviceIlluminationModule.Mvvm
     /// View model for one illumination module device, exposing its two settings columns and device
     /// commands.
     /// </summary>
-    public class IlluminationModuleViewModel : DeviceViewModel
+    public class IlluminationModuleViewModel : DeviceViewModel, ISettableViewModel
     {
         private readonly IlluminationModuleDevice illuminationModuleDevice;
         private readonly DeviceColumnViewModel<IlluminationSettingsModel, IlluminationSettingsViewModel> illuminationColumnViewModel;

@@ -44,6 +44,10 @@ namespace DevicePhotomanipulation.Devices
             if (message != null)
                 throw new Exception("Settings file " + name + "_Device.json is not valid. " + message);
             DeviceSettings = deviceSettings;
+            OffsetInternalX = deviceSettings.InternalOffsetX;
+            OffsetInternalY = deviceSettings.InternalOffsetY;
+            OffsetExternalX = deviceSettings.ExternalOffsetX;
+            OffsetExternalY = deviceSettings.ExternalOffsetY;
 
             // Create collections for GUI
             RegionSettings = new DeviceSettingsCollection<PhotomanRegionSettingsModel>("Region");
