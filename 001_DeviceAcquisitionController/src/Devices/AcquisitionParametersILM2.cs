@@ -482,10 +482,10 @@ namespace DeviceAcquisitionController.Devices
             double photomanWidthV = 0;
             double photomanHeightV = 0;
 
-            // Any region type other than Rectangle leaves the extent at zero, so the mirrors park
+            // Any region type other than Line leaves the extent at zero, so the mirrors park
             // on the offsets. At 0° rotation, photomanWidthV is 0 and photomanHeightV is
             // PhotomanWidth × PhotomanScannerFactor.
-            if (PhotomanRegionType == PhotomanRegionType.Rectangle)
+            if (PhotomanRegionType == PhotomanRegionType.Line)
             {
                 photomanWidthV = PhotomanWidth * settings.PhotomanScannerFactor * Math.Sin(PhotomanRotation * Math.PI / 180);
                 photomanHeightV = PhotomanWidth * settings.PhotomanScannerFactor * Math.Cos(PhotomanRotation * Math.PI / 180);
@@ -572,7 +572,7 @@ namespace DeviceAcquisitionController.Devices
             double photomanWidthV = 0;
             double photomanHeightV = 0;
 
-            if (PhotomanRegionType == PhotomanRegionType.Rectangle)
+            if (PhotomanRegionType == PhotomanRegionType.Line)
             {
                 photomanWidthV = PhotomanWidth * settings.PhotomanScannerFactor * Math.Sin(PhotomanRotation * Math.PI / 180);
                 photomanHeightV = PhotomanWidth * settings.PhotomanScannerFactor * Math.Cos(PhotomanRotation * Math.PI / 180);

@@ -48,7 +48,7 @@ namespace DeviceFilterWheel.Devices
     /// <summary>
     /// Device controlling a filter wheel.
     /// </summary>
-    public class FilterWheelDevice : DeviceBase, ISettableDevice
+    public class FilterWheelDevice : DeviceBase, IDevice, ISettableDevice
     {
         /// <summary>Filter wheel driver.</summary>
         IFilterWheelDriver filterWheelDriver;
@@ -307,8 +307,8 @@ namespace DeviceFilterWheel.Devices
 
         /// <summary>
         /// Executes command blocking. Does not return until filter wheels reached the target position.
-        /// Looks up the filter wheel position of the filter setting.
-        /// This function just calls MoveTo.
+        /// Looks up the filter wheel position of the filter setting, moves there with MoveTo
+        /// and, when the move succeeds, records the filter name as the current filter.
         /// </summary>
         /// <param name="filter">Setting name for the filter.</param> 
         /// <returns>Result of the command.</returns>
@@ -318,7 +318,9 @@ namespace DeviceFilterWheel.Devices
             if (position == null) return new DeviceResult("Filter settings '" + filter + "' does not exit.");
 
             int setting = position.Position;
-            return DeviceMoveTo(setting,force);
+            DeviceResult result = DeviceMoveTo(setting,force);
+            if (result.CommandError == null) CurrentFilter = filter;
+            return result;
             
         }
 
@@ -370,8 +372,8 @@ namespace DeviceFilterWheel.Devices
                 else
                 {
                     CurrentPosition = position;
-                    // CurrentFilter is reset even on success, because the position is not mapped
-                    // back to a filter name.
+                    // A move by position is not mapped back to a filter name; DeviceMove sets
+                    // the name afterwards when it moved by filter name.
                     CurrentFilter = null;
                     return new DeviceResult(result, TimerElapsed());
                 }

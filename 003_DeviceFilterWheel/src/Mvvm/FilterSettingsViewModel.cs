@@ -64,7 +64,7 @@ namespace DeviceFilterWheel.Mvvm
 
         private string ValidatePosition()
         {
-            return Number.Validate(position, "", Signs.Any, Presence.Required, 6, false);
+            return Number.Validate(position, "", 0, int.MinValue, int.MaxValue);
         }
 
         private void ResetProperties()
