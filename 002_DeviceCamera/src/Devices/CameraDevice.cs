@@ -223,9 +223,9 @@ namespace DeviceCamera.Devices
 
                         ImageSize imageSize;
                         int? microscopeSettingsIndex;
-                        // Channel, view and plane arrive 1-based and are converted to 0-based
-                        // buffer indexes, e.g. plane 1 becomes index 0.
-                        byte[] imageData = Buffer.GetImage(cmd.ChannelIndex - 1, cmd.ViewIndex -1, cmd.Plane - 1, out microscopeSettingsIndex, out imageSize);
+                        // Channel and view arrive 0-based; the plane arrives 1-based and is
+                        // converted to the 0-based buffer index, e.g. plane 1 becomes index 0.
+                        byte[] imageData = Buffer.GetImage(cmd.ChannelIndex, cmd.ViewIndex, cmd.Plane - 1, out microscopeSettingsIndex, out imageSize);
                         if (imageData == null)
                         {
                             ImageGetResponse rsp = new ImageGetResponse("No image data for channel index " + cmd.ChannelIndex.ToString() + ", view index " + cmd.ViewIndex.ToString() + ", plane " + cmd.Plane.ToString() + " are available.");

@@ -16,6 +16,8 @@ namespace DeviceCamera.ImageData
         Cyan = 3,
         Magenta = 4,
         Yellow = 5,
-        White = 6
+        White = 6,
+        None = 7,
+        Black = 8
     }
 }

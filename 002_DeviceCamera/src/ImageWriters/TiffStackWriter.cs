@@ -193,7 +193,7 @@ namespace DeviceCamera.ImageWriters
             }
 
             filePath.SetField(TiffTag.FILLORDER, FillOrder.MSB2LSB);
-            filePath.SetField(TiffTag.FILETYPE, FileType.PAGE);
+            filePath.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
             // PAGENUMBER holds the page index and the expected plane count, both as 16-bit values,
             // so Convert.ToUInt16 throws once either goes past 65535.
             filePath.SetField(TiffTag.PAGENUMBER, Convert.ToUInt16(channelImageCount[channelIndex] - 1), Convert.ToUInt16(planes));
