@@ -162,6 +162,18 @@ namespace MicroscopeCommon.Hardware.DCAM4
             return (IntPtr)(HandleBase + index);
         }
 
+        /// <summary>
+        /// Runs the call on the open camera of the handle, under the stand-in's lock.
+        /// </summary>
+        internal static DCAMERR Call(IntPtr handle, Func<DcamCamera, DCAMERR> call)
+        {
+            lock (Lock)
+            {
+                DcamCamera camera = Opened(handle);
+                return camera == null ? DCAMERR.INVALIDHANDLE : call(camera);
+            }
+        }
+
         internal static DcamCamera Opened(IntPtr handle)
         {
             int index = (int)handle - HandleBase;
@@ -259,15 +271,13 @@ namespace MicroscopeCommon.Hardware.DCAM4
 
         public static DCAMERR close(IntPtr handle)
         {
-            lock (DcamCamera.Lock)
+            return DcamCamera.Call(handle, camera =>
             {
-                DcamCamera camera = DcamCamera.Opened(handle);
-                if (camera == null) return DCAMERR.INVALIDHANDLE;
                 camera.Capturing = false;
                 camera.Release();
                 camera.Open = false;
                 return DCAMERR.SUCCESS;
-            }
+            });
         }
     }
 
@@ -275,14 +285,12 @@ namespace MicroscopeCommon.Hardware.DCAM4
     {
         public static DCAMERR setvalue(IntPtr handle, DCAMIDPROP property, double value)
         {
-            lock (DcamCamera.Lock)
+            return DcamCamera.Call(handle, camera =>
             {
-                DcamCamera camera = DcamCamera.Opened(handle);
-                if (camera == null) return DCAMERR.INVALIDHANDLE;
                 if (camera.Capturing) return DCAMERR.BUSY;
                 camera.Properties[property] = value;
                 return DCAMERR.SUCCESS;
-            }
+            });
         }
 
         /// <summary>
@@ -307,10 +315,8 @@ namespace MicroscopeCommon.Hardware.DCAM4
     {
         public static DCAMERR alloc(IntPtr handle, int frames)
         {
-            lock (DcamCamera.Lock)
+            return DcamCamera.Call(handle, camera =>
             {
-                DcamCamera camera = DcamCamera.Opened(handle);
-                if (camera == null) return DCAMERR.INVALIDHANDLE;
                 if (camera.Capturing) return DCAMERR.BUSY;
                 camera.Release();
                 camera.FrameWidth = (int)camera.Properties[DCAMIDPROP.SUBARRAYHSIZE];
@@ -318,19 +324,17 @@ namespace MicroscopeCommon.Hardware.DCAM4
                 camera.Buffer = Marshal.AllocHGlobal(frames * camera.FrameWidth * camera.FrameHeight * 2);
                 camera.BufferFrames = frames;
                 return DCAMERR.SUCCESS;
-            }
+            });
         }
 
         public static DCAMERR release(IntPtr handle, int flags)
         {
-            lock (DcamCamera.Lock)
+            return DcamCamera.Call(handle, camera =>
             {
-                DcamCamera camera = DcamCamera.Opened(handle);
-                if (camera == null) return DCAMERR.INVALIDHANDLE;
                 if (camera.Capturing) return DCAMERR.BUSY;
                 camera.Release();
                 return DCAMERR.SUCCESS;
-            }
+            });
         }
 
         public static DCAMERR lockframe(IntPtr handle, ref DCAMBUF_FRAME frame)
@@ -355,26 +359,22 @@ namespace MicroscopeCommon.Hardware.DCAM4
     {
         public static DCAMERR start(IntPtr handle, DCAMCAP_START mode)
         {
-            lock (DcamCamera.Lock)
+            return DcamCamera.Call(handle, camera =>
             {
-                DcamCamera camera = DcamCamera.Opened(handle);
-                if (camera == null) return DCAMERR.INVALIDHANDLE;
                 if (camera.BufferFrames == 0) return DCAMERR.NOBUFFER;
                 camera.Capturing = true;
                 camera.FrameCount = 0;
                 return DCAMERR.SUCCESS;
-            }
+            });
         }
 
         public static DCAMERR stop(IntPtr handle)
         {
-            lock (DcamCamera.Lock)
+            return DcamCamera.Call(handle, camera =>
             {
-                DcamCamera camera = DcamCamera.Opened(handle);
-                if (camera == null) return DCAMERR.INVALIDHANDLE;
                 camera.Capturing = false;
                 return DCAMERR.SUCCESS;
-            }
+            });
         }
 
         public static DCAMERR transferinfo(IntPtr handle, ref DCAMCAP_TRANSFERINFO info)
