@@ -11,35 +11,35 @@ namespace MicroscopeControl.Loader
     {
         /// <summary>
         /// Dictionary containing all possible device drivers for the specific type of the device.
-        /// Key is a unique device driver name, Value is a class name (not a namespace)
+        /// Key is a unique device driver name, Value is the assembly-qualified class name that Type.GetType resolves
         /// </summary>
         [JsonRequired] public Dictionary<string, string> Drivers;
 
 
         /// <summary>
         /// Dictionary containing all available device components.
-        /// Key is a unique device name, Value is a class name (not a namespace)
+        /// Key is a unique device name, Value is the assembly-qualified class name that Type.GetType resolves
         /// </summary>
         [JsonRequired] public Dictionary<string, string> Devices;
 
 
         /// <summary>
         /// Dictionary containing all available device view models.
-        /// Key is a unique device name, Value is a class name (not a namespace)
+        /// Key is a unique device name, Value is the assembly-qualified class name that Type.GetType resolves
         /// </summary>
         [JsonRequired] public Dictionary<string, string> ViewModels;
 
 
         /// <summary>
         /// Dictionary containing all available device views (UserControls).
-        /// Key is a unique device name, Value is a class name (not a namespace)
+        /// Key is a unique device name, Value is the assembly-qualified class name that Type.GetType resolves
         /// </summary>
         [JsonRequired] public Dictionary<string, string> Panels;
 
 
         /// <summary>
         /// Dictionary containing all available device windows.
-        /// Key is a unique device name, Value is a class name (not a namespace)
+        /// Key is a unique device name, Value is the assembly-qualified class name that Type.GetType resolves
         /// </summary>
         [JsonRequired] public Dictionary<string, string> Windows;
     }

@@ -37,7 +37,7 @@ namespace SchedulerBasic.Mvvm
       }
     }
 
-    public static string NthTimePointToString(int nthTimePoint)
+    public static string NthTimePointToString(this int nthTimePoint)
     {
       if (NthTimePointIntValues.Contains(nthTimePoint))
         return NthTimePointStringValues[NthTimePointIntValues.IndexOf(nthTimePoint)];

@@ -127,7 +127,7 @@ namespace SchedulerBasic.Mvvm
 
                 ISettableDevice settableDevice = deviceComponents.Device as ISettableDevice;
                 // Only devices set before settings may appear here; any other aborts construction.
-                if (settableDevice == null || settableDevice.SetMode != SetMode.SetBeforeSettings)
+                if (settableDevice == null || settableDevice.SetMode != SetMode.BeforeSettings)
                     throw new ArgumentException("Settings model contains device '" + deviceSettings.Name + "' which is not settable before settings.", nameof(settingsModel));
 
                 DeviceSettingsViewModel deviceSettingsViewModel = new DeviceSettingsViewModel(deviceSettings, settableDevice.Settings);
@@ -632,7 +632,7 @@ namespace SchedulerBasic.Mvvm
         /// <param name="key">The key.</param>
         /// <returns>System.String.</returns>
         /// <exception cref="ArgumentException">Unsupported key value. - key</exception>
-        public static string ViewOptionsToLabel(ViewOptions key)
+        public static string ViewOptionsToLabel(this ViewOptions key)
         {
             // Every enum member needs a case here and in LabelToViewOptions, or GetLabels throws
             // when building the list.

@@ -88,7 +88,7 @@ namespace SchedulerBasic.Scheduler
                     linkedDevices.Add(linkdedDevice);
                 }
 
-                if (device != null && device.SetMode == SetMode.SettingChannel)
+                if (device != null && device.SetMode == SetMode.BeforePosition)
                 {
                     // Dictionary.Add throws on a duplicate component name, so setting-device names
                     // must be unique.
@@ -97,14 +97,14 @@ namespace SchedulerBasic.Scheduler
                     names.Add(deviceComponents.Name);
                     modeHeaders.Add(device.SetLabel);
                 }
-                if (device != null && device.SetMode == SetMode.SettingViewSet1)
+                if (device != null && device.SetMode == SetMode.BeforeSettings)
                 {
                     settableDevices.Add(deviceComponents.Name, linkedDevices);
 
                     namesSlidingSet1.Add(deviceComponents.Name);
                     modeHeadersSlidingSet1.Add(device.SetLabel);
                 }
-                if (device != null && device.SetMode == SetMode.SettingViewSet2)
+                if (device != null && device.SetMode == SetMode.BeforeStack)
                 {
                     settableDevices.Add(deviceComponents.Name, linkedDevices);
 

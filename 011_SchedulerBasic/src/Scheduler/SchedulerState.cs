@@ -32,7 +32,7 @@ namespace SchedulerBasic.Scheduler
             return new SchedulerState(SchedulerStatus.Ready, null, null, null, null);
         }
 
-        public static SchedulerState Acquiring(int? timePoint, string position)
+        public static SchedulerState Acquiring(int? timePoint = null, string position = null)
         {
             return new SchedulerState(SchedulerStatus.Acquiring, null, timePoint, position, null);
         }
@@ -61,9 +61,9 @@ namespace SchedulerBasic.Scheduler
         /// <summary>
         /// Paused is the one state that carries time point, position and remaining time together.
         /// </summary>
-        public static SchedulerState Paused(int? timePoint, string position, double? waitingTime)
+        public static SchedulerState Paused(int? timePoint, string position = null, double? remainingTime = null)
         {
-            return new SchedulerState(SchedulerStatus.Paused, null, timePoint, position, waitingTime);
+            return new SchedulerState(SchedulerStatus.Paused, null, timePoint, position, remainingTime);
         }
     }
 }

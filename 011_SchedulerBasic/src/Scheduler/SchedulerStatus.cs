@@ -1,4 +1,3 @@
-using MicroscopeInterfaces.Scheduler;
 
 namespace SchedulerBasic.Scheduler
 {
