@@ -7,7 +7,7 @@ namespace EnvironmentControl
     /// <summary>
     /// Polls the valve block for lid and flow status and sends flow setpoints.
     /// </summary>
-    class GasValveBlockDriverGVB1 : SerialPortDeviceDriver
+    class GasValveBlockDriverGVB1_2 : SerialPortDeviceDriver, IGasValveBlockDriver
     {
         private int failureCounterResponse;
         /// <summary>
@@ -16,7 +16,7 @@ namespace EnvironmentControl
         private string data = "";
         
 
-        public GasValveBlockDriverGVB1(string serialPortName) :
+        public GasValveBlockDriverGVB1_2(string serialPortName) :
             base(new System.Collections.Generic.List<string>() { "24B3", "2341" }, new System.Collections.Generic.List<string>() { "804A", "0043" }, new System.Collections.Generic.List<string>() { "GVB1" }, serialPortName)
         {
             this.failureCounterResponse = 0;

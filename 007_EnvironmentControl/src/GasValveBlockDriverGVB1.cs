@@ -8,7 +8,7 @@ namespace EnvironmentControl
     /// Driver for a gas valve block on a serial port. Flows are reported and sent in hundredths of
     /// a percent, 0..10000.
     /// </summary>
-    public class GasValveBlockDriverGVB1 : SerialPortDeviceDriver
+    public class GasValveBlockDriverGVB1 : SerialPortDeviceDriver, IGasValveBlockDriver
     {
         /// <summary>
         /// Expected reply, e.g. "CO2 2500 N2 7500 LID 1".

@@ -8,7 +8,7 @@ namespace EnvironmentControl
     {
         private GasSensorDriverSNC1 driverCO2Sensor;
         private GasSensorDriverSNO1 driverO2Sensor;
-        private GasValveBlockDriverGVB1 driverGasValveBlock;
+        private IGasValveBlockDriver driverGasValveBlock;
 
         private PIDController pidControllerCO2;
         private PIDController pidControllerO2;
@@ -45,7 +45,8 @@ namespace EnvironmentControl
             this.driverCO2Sensor = new GasSensorDriverSNC1(20, applicationSettings.RequestCO2, applicationSettings.FactorCO2, applicationSettings.RegExCO2, applicationSettings.COMCO2);
             this.driverO2Sensor = new GasSensorDriverSNO1(10, applicationSettings.RequestO2, applicationSettings.FactorO2, applicationSettings.RegExO2, applicationSettings.COMO2);
 
-            this.driverGasValveBlock = new GasValveBlockDriverGVB1(applicationSettings.COMGasValveBlock);
+            // The setting names the valve block's driver.
+            this.driverGasValveBlock = applicationSettings.DriverGasValveBlock == "GVB1.2" ? (IGasValveBlockDriver)new GasValveBlockDriverGVB1_2(applicationSettings.COMGasValveBlock) : new GasValveBlockDriverGVB1(applicationSettings.COMGasValveBlock);
 
             this.pidControllerO2 = new PIDController(pidSettingsO2, this.pidInterval, null);
             // The CO2 controller gets the O2 controller as its partner; O2 gets none, so O2 must

@@ -76,6 +76,34 @@ namespace EnvironmentControl
             driverThreadDisconnect = true;
         }
 
+        // Close the serial port; called from the callbacks, which run on the driver thread
+        protected void TriggerDisconnect()
+        {
+            if (Connected)
+                Disconnect();
+        }
+
+        // Read lines and pass them to IncomingData until one containing expected arrives or the
+        // time is up; returns true if the serial port failed
+        protected bool WaitResponse(int timeoutMs, string expected, out bool dataReceived)
+        {
+            dataReceived = false;
+            DateTime start = DateTime.Now;
+            while ((DateTime.Now - start).TotalMilliseconds < timeoutMs)
+            {
+                string comingData;
+                if (!Connected || !Read(out comingData) || (comingData != null && !IncomingData(comingData)))
+                    return true;
+                if (comingData != null && comingData.Contains(expected))
+                {
+                    dataReceived = true;
+                    return false;
+                }
+                Thread.Sleep(10);
+            }
+            return false;
+        }
+
         // Callback called when data is received from device, must return True to keep the serial port connected
         protected virtual bool IncomingData(string data)
         {
