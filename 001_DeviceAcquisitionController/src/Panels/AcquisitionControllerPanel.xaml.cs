@@ -1,4 +1,5 @@
 using DeviceAcquisitionController.Mvvm;
+using MicroscopeCommon.Resources;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 
@@ -15,6 +16,8 @@ namespace DeviceAcquisitionController.Panels
         /// </summary>
         public AcquisitionControllerPanel(AcquisitionControllerViewModel viewModel, string image)
         {
+            Resources.MergedDictionaries.Add(SharedResources.CommonResources);
+            Resources.MergedDictionaries.Add(SharedResources.PanelResources);
             InitializeComponent();
 
             // Set the power illumination label.

@@ -1,6 +1,7 @@
 using DeviceCamera.Devices;
 using DeviceCamera.Mvvm;
 using MicroscopeCommon;
+using MicroscopeCommon.Resources;
 using MicroscopeCommon.Windows;
 using System;
 using System.Collections.Generic;
@@ -21,6 +22,7 @@ namespace DeviceCamera.Windows
         /// </summary>
         public CameraWindow(CameraViewModel viewModel, String image)
         {
+            this.Resources.MergedDictionaries.Add(SharedResources.CommonResources);
             this.InitializeComponent();
 
             this.DataContext = viewModel;

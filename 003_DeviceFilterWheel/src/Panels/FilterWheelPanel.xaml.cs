@@ -4,6 +4,7 @@ using CacheOption = System.Windows.Media.Imaging.BitmapCacheOption;
 using UriKind = System.UriKind;
 using Uri = System.Uri;
 using DeviceFilterWheel.Mvvm;
+using SharedResources = MicroscopeCommon.Resources.SharedResources;
 
 namespace DeviceFilterWheel.Panels
 {
@@ -18,6 +19,8 @@ namespace DeviceFilterWheel.Panels
         /// </summary>
         public FilterWheelPanel(FilterWheelViewModel viewModel, string image)
         {
+            Resources.MergedDictionaries.Add(SharedResources.CommonResources);
+            Resources.MergedDictionaries.Add(SharedResources.PanelResources);
             InitializeComponent();
             DataContext = viewModel;
 

@@ -1,4 +1,5 @@
 using DeviceIlluminationModule.Mvvm;
+using MicroscopeCommon.Resources;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -17,6 +18,8 @@ namespace DeviceIlluminationModule.Panels
         /// </summary>
         public IlluminationModulePanel(IlluminationModuleViewModel viewModel, string image)
         {
+            Resources.MergedDictionaries.Add(SharedResources.CommonResources);
+            Resources.MergedDictionaries.Add(SharedResources.PanelResources);
             InitializeComponent();
             DataContext = viewModel;
 

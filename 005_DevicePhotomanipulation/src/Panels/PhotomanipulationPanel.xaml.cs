@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using DevicePhotomanipulation.Mvvm;
+using MicroscopeCommon.Resources;
 using MicroscopeInterfaces.Devices;
 
 namespace DevicePhotomanipulation.Panels
@@ -11,6 +12,8 @@ namespace DevicePhotomanipulation.Panels
     {
         public PhotomanipulationPanel(PhotomanipulationViewModel viewModel, string image)
         {
+            Resources.MergedDictionaries.Add(SharedResources.CommonResources);
+            Resources.MergedDictionaries.Add(SharedResources.PanelResources);
             InitializeComponent();
 
             DataContext = viewModel;

@@ -1,4 +1,5 @@
 using DeviceStageXYZ.Mvvm;
+using MicroscopeCommon.Resources;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,6 +14,8 @@ namespace DeviceStageXYZ.Panels
     {
         public StageXYZPanel(StageXYZViewModel viewModel, string image)
         {
+            Resources.MergedDictionaries.Add(SharedResources.CommonResources);
+            Resources.MergedDictionaries.Add(SharedResources.PanelResources);
             InitializeComponent();
             DataContext = viewModel;
             BitmapImage bitmap = new BitmapImage();

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace MicroscopeCommon.Controls
 {
     /// <summary>
-    /// A label with a text beside it.
+    /// A label with a text field beside it; a parent binds the field through Text.
     /// </summary>
     public partial class LabelTextPanel : UserControl
     {
@@ -12,7 +12,8 @@ namespace MicroscopeCommon.Controls
             DependencyProperty.Register("Label", typeof(string), typeof(LabelTextPanel));
 
         public static readonly DependencyProperty TextProperty =
-            DependencyProperty.Register("Text", typeof(string), typeof(LabelTextPanel));
+            DependencyProperty.Register("Text", typeof(string), typeof(LabelTextPanel),
+                new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
         public LabelTextPanel()
         {
