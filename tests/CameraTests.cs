@@ -216,17 +216,48 @@ namespace Tests
             // its corner is at column 15 and row 17 of the sensor.
             Assert.Equal(32, driver.AOIWidth);
             Acquire(3, false);
-            for (int plane = 0; plane < 3; plane++)
-            {
-                byte[] image = Plane(0, plane);
-                Assert.Equal(15 + 2 * 17 + 100 * plane, BitConverter.ToUInt16(image, 0));
-                Assert.Equal(15 + 5 + 2 * (17 + 7) + 100 * plane, BitConverter.ToUInt16(image, (7 * 32 + 5) * 2));
-            }
+            AssertSensorPattern(15, 17, 3);
 
             Assert.Null(camera.Disconnect().CommandError);
             Environment.SetEnvironmentVariable("DCAM4_CAMERAS", "000123");
             Assert.Equal("Did not find camera with serial number '000777'.", camera.Connect().CommandError);
             Environment.SetEnvironmentVariable("DCAM4_CAMERAS", null);
+        }
+
+        [Fact]
+        public void AndorDriverAcquiresFromTheSdkStandIn()
+        {
+            Environment.SetEnvironmentVariable("ANDOR_SENSOR", "64x48");
+            File.WriteAllText(Path.Combine(dir, "Andor_Driver.json"),
+                "{\"DriverType\":\"AndorCameraDriver\",\"BufferLength\":4,\"SensorWidth\":64,\"SensorHeight\":48,\"Temperature\":\"-25.00\"}");
+            // The driver class is internal: the loader builds it by name.
+            var driver = (ICameraDriver)Activator.CreateInstance(Type.GetType("DeviceCamera.Drivers.AndorCameraDriver, DeviceCamera"), dir, "Andor_Driver.json");
+            CreateCamera(NoSaving, driver);
+            Assert.Equal(-25, camera.SensorTemperature);
+
+            // The 32 x 16 area sits in the sensor's centre: its corner is at column 16, row 16.
+            Assert.Equal(32, camera.AOIWidth);
+            Assert.Equal(16, camera.AOIHeight);
+            Acquire(2, false);
+            AssertSensorPattern(16, 16, 2);
+
+            // Growing the area sets its left edge before its width, so the range check passes.
+            Assert.Null(driver.SetAOI(64, 48, 0, 0).CommandError);
+            Assert.Equal("Width can not be larger than sensor width.", driver.SetAOI(65, 48, 0, 0).CommandError);
+        }
+
+        /// <summary>
+        /// The camera stand-ins fill each pixel with its sensor column, plus twice its sensor row,
+        /// plus 100 times the frame number; the area's corner is at (left, top).
+        /// </summary>
+        private void AssertSensorPattern(int left, int top, int planes)
+        {
+            for (int plane = 0; plane < planes; plane++)
+            {
+                byte[] image = Plane(0, plane);
+                Assert.Equal(left + 2 * top + 100 * plane, BitConverter.ToUInt16(image, 0));
+                Assert.Equal(left + 5 + 2 * (top + 7) + 100 * plane, BitConverter.ToUInt16(image, (7 * 32 + 5) * 2));
+            }
         }
 
         private static byte[] ReadPage(Tiff tiff, int width, int height)

@@ -120,6 +120,60 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A filter wheel device on the driver, moved by filter name as the scheduler and the panel
+        /// move it; returns the error of a move to position 7, which the wheels do not have.
+        /// </summary>
+        private string MoveByName(IFilterWheelDriver driver)
+        {
+            var device = new FilterWheelDevice("EMFW1", dir, dir, driver);
+            device.StartDeviceThread();
+            try
+            {
+                Assert.Null(device.Connect().CommandError);
+                Assert.Equal(1, device.CurrentPosition);
+                Assert.Null(device.LoadUserSettings(dir));
+                Assert.Null(device.Move("GFP").CommandError);
+                Assert.Equal("GFP", device.CurrentFilter);
+                string refused = device.MoveTo(7).CommandError;
+                Assert.Equal(DeviceStatus.Ready, device.DeviceState.Status);
+                return refused;
+            }
+            finally
+            {
+                device.Disconnect();
+                device.TerminateDeviceThread();
+            }
+        }
+
+        [Fact]
+        public void MAC6000DriverTurnsTheControllersWheel()
+        {
+            File.WriteAllText(Path.Combine(dir, "MAC_Driver.json"), "{\"DriverType\":\"MAC6000FilterWheelDriver\",\"IPAddress\":\"127.0.0.1\",\"FilterWheel\":1}");
+            // The driver logs in with its own password.
+            using (var controller = new StandIn("mac6000/mac6000.py", "YOUR_PASSWORD"))
+            {
+                Assert.Equal("Can not move filter wheel. Received error response form filter wheel controller.", MoveByName(new MAC6000FilterWheelDriver(dir, "MAC_Driver.json")));
+                Assert.True(controller.Received("position M 3"));
+                Assert.True(controller.Received("position M 2"));
+            }
+        }
+
+        [Fact]
+        public void SerialDriverTurnsTheWheelItsFileDescribes()
+        {
+            string driverFile = Path.Combine(dir, "Serial_Driver.json");
+            File.WriteAllText(driverFile, "{\"DriverType\":\"SerialFilterWheelDriver\",\"VIDs\":[\"1234\"],\"PIDs\":[\"5678\"],\"SNs\":[\"FW\"]," +
+                "\"COM\":\"" + Path.Combine(dir, "ttyWheel") + "\",\"BaudRate\":9600,\"ReadTimeout\":1000,\"MoveCommandPrefix\":\"MOVE \"," +
+                "\"MoveCommandSuffix\":\"\\r\",\"MoveCommandResponse\":\"OK\\r\\n\",\"GetPositionCommand\":\"POS?\\r\",\"Echo\":true}");
+            using (var wheel = new StandIn("serialfilterwheel/serialfilterwheel.py", driverFile))
+            {
+                Assert.Equal("Received an error response from filter wheel.", MoveByName(new SerialFilterWheelDriver(dir, "Serial_Driver.json")));
+                Assert.True(wheel.Received("position 3"));
+                Assert.True(wheel.Received("position 2"));
+            }
+        }
+
         [Fact]
         public void PresetEditorAcceptsOnlyWholeNumbers()
         {

@@ -153,7 +153,7 @@ namespace DeviceIlluminationModule.Drivers
             {
                 return null;
             }
-            return "The filter wheel device is not connected.";
+            return "The illumination module is not connected.";
         }
     }
 }

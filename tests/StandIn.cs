@@ -2,31 +2,34 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 
 namespace Tests
 {
     /// <summary>
-    /// Runs stubs/gasdevices (the serial gas devices' stand-in) for one test, and pumps the test
-    /// thread's dispatcher so that EnvironmentControl's timers tick.
+    /// Runs one of the stand-ins in stubs/ for a test, and pumps the test thread's dispatcher so
+    /// that EnvironmentControl's timers tick.
     /// </summary>
-    public sealed class GasDevices : IDisposable
+    public sealed class StandIn : IDisposable
     {
         private readonly Process process;
-        private readonly List<string> received = new List<string>();
+        private readonly List<string> printed = new List<string>();
         private readonly ManualResetEventSlim ready = new ManualResetEventSlim();
 
-        public GasDevices(double volume = 1000)
+        /// <summary>
+        /// Starts stubs/SCRIPT with the arguments and waits until it says it is ready.
+        /// </summary>
+        public StandIn(string script, params string[] arguments)
         {
-            Directory = TestFolder.Create();
             string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!System.IO.Directory.Exists(Path.Combine(root, "stubs")))
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
             {
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             }
             process = Process.Start(new ProcessStartInfo("python3",
-                $"\"{Path.Combine(root, "stubs", "gasdevices", "gasdevices.py")}\" \"{Directory}\" {volume}")
+                string.Join(" ", new[] { Path.Combine(root, "stubs", script) }.Concat(arguments).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -35,23 +38,18 @@ namespace Tests
             process.OutputDataReceived += (sender, e) =>
             {
                 if (e.Data == "ready") ready.Set();
-                else if (e.Data != null) lock (received) received.Add(e.Data);
+                else if (e.Data != null) lock (printed) printed.Add(e.Data);
             };
             process.BeginOutputReadLine();
-            if (!ready.Wait(10000)) throw new Exception("The gas devices' stand-in did not start.");
+            if (!ready.Wait(10000)) throw new Exception("The stand-in " + script + " did not start.");
         }
 
         /// <summary>
-        /// Folder holding the links SNC1, SNO1, GVB1 and GVB1.2 to the devices' ports.
-        /// </summary>
-        public string Directory { get; }
-
-        /// <summary>
-        /// Whether a device received this line, as "NAME &lt; line".
+        /// Whether the stand-in printed this line (what a device received, or where it is).
         /// </summary>
         public bool Received(string line)
         {
-            lock (received) return received.Contains(line);
+            lock (printed) return printed.Contains(line);
         }
 
         public void Control(string command)
