@@ -123,6 +123,8 @@ namespace Tests
             // While a command runs the device is busy and takes no other one.
             Assert.Null(stage.BeginMoveLoad().CommandError);
             Assert.Equal("Device 'Stage' is busy.", stage.BeginMoveImaging().CommandError);
+            Assert.True(SpinWait.SpinUntil(() => stage.DeviceState.Status == DeviceStatus.Busy, 1000));
+            Assert.Equal(CommandStatus.Running, stage.CommandState.Status);
             Assert.Null(stage.WaitReady().CommandError);
             Assert.Equal("MoveLoad", stage.CommandState.CommandName);
 
