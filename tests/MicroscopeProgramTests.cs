@@ -99,6 +99,12 @@ namespace Tests
                     Assert.Null(device.LoadUserSettings(user));
                     Assert.Equal(DeviceStatus.Ready, device.DeviceState.Status);
                 }
+
+                // The scheduler's photomanipulation sets both emission wheels to this preset.
+                foreach (var wheel in devices.Where(d => d.Name == "EMFW1" || d.Name == "EMFW2"))
+                {
+                    Assert.Null(((ISettableDevice)wheel).Set("Photomanipulation").CommandError);
+                }
             }
             finally
             {

@@ -78,11 +78,12 @@ namespace MicroscopeControl
                 }
 
                 // A device that can not connect or set its user settings stays loaded and shows
-                // its state; the user is told what failed.
+                // its state; the user is told what failed. The user settings refill collections
+                // that the views are bound to, so they are loaded on the UI thread.
                 var errors = new List<string>();
                 foreach (var deviceComponents in loadedDevices)
                 {
-                    string error = deviceComponents.Device.Connect().CommandError ?? deviceComponents.Device.LoadUserSettings(userPath);
+                    string error = deviceComponents.Device.Connect().CommandError ?? this.Dispatcher.Invoke(() => deviceComponents.Device.LoadUserSettings(userPath));
                     if (error != null)
                     {
                         errors.Add(deviceComponents.Label + " (" + deviceComponents.Name + "): " + error);

@@ -165,10 +165,11 @@ namespace MicroscopeCommon.Hardware
                 SmarActCTL.SetProperty_i32(dHandle, 1, SmarActCTL.PKEY_MOVE_MODE, SmarActCTL.MOVE_MODE_CL_ABSOLUTE);
                 SmarActCTL.SetProperty_i32(dHandle, 2, SmarActCTL.PKEY_MOVE_MODE, SmarActCTL.MOVE_MODE_CL_ABSOLUTE);
 
-                // A stored speed of 5 is sent as 5000.
-                SmarActCTL.SetProperty_i64(dHandle, 0, SmarActCTL.PKEY_MOVE_VELOCITY, speed[0] * 1000);
-                SmarActCTL.SetProperty_i64(dHandle, 1, SmarActCTL.PKEY_MOVE_VELOCITY, speed[1] * 1000);
-                SmarActCTL.SetProperty_i64(dHandle, 2, SmarActCTL.PKEY_MOVE_VELOCITY, speed[2] * 1000);
+                // The multiply is done in long, as for positions: a stored speed of 5,000,000 is
+                // sent as 5,000,000,000 without int overflow.
+                SmarActCTL.SetProperty_i64(dHandle, 0, SmarActCTL.PKEY_MOVE_VELOCITY, speed[0] * 1000L);
+                SmarActCTL.SetProperty_i64(dHandle, 1, SmarActCTL.PKEY_MOVE_VELOCITY, speed[1] * 1000L);
+                SmarActCTL.SetProperty_i64(dHandle, 2, SmarActCTL.PKEY_MOVE_VELOCITY, speed[2] * 1000L);
 
                 SmarActCTL.SetProperty_i32(dHandle, 0, SmarActCTL.PKEY_HOLD_TIME, holdTime0);
                 SmarActCTL.SetProperty_i32(dHandle, 1, SmarActCTL.PKEY_HOLD_TIME, holdTime1);
@@ -257,7 +258,7 @@ namespace MicroscopeCommon.Hardware
             // axis must be 0, 1 or 2, or the array access throws. The return code of the call
             // below is not checked, so this always returns null.
             this.speed[axis] = speed;
-            SmarActCTL.SetProperty_i64(dHandle, (byte)axis, SmarActCTL.PKEY_MOVE_VELOCITY, speed * 1000);
+            SmarActCTL.SetProperty_i64(dHandle, (byte)axis, SmarActCTL.PKEY_MOVE_VELOCITY, speed * 1000L);
 
             return null;
 
