@@ -11,6 +11,7 @@ using DevicePhotomanipulation.Devices;
 using DevicePhotomanipulation.Mvvm;
 using MicroscopeCommon.Utilities;
 using MicroscopeInterfaces.Devices;
+using MicroscopeInterfaces.Drivers;
 using Xunit;
 
 namespace Tests
@@ -49,7 +50,7 @@ namespace Tests
             foreach (var device in started) device.TerminateDeviceThread();
         }
 
-        private AcquisitionControllerDevice CreateController(string model)
+        private AcquisitionControllerDevice CreateController(string model, IAcquisitionControllerDriver driver = null)
         {
             File.WriteAllText(Path.Combine(dir, "Controller_Driver.json"), "{\"DriverType\":\"SoftwareAcquisitionControllerDriver\",\"Delay\":0}");
             File.WriteAllText(Path.Combine(dir, "Controller_Device.json"), Settings.Replace("{model}", model));
@@ -57,7 +58,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(dir, "Controller_ExposureSettings.json"),
                 "[{\"Name\":\"Fast\",\"ExposureTime\":20,\"Scans\":1,\"Range\":50,\"Illumination1\":true,\"Illumination2\":false,\"Offset1\":2,\"Offset2\":-2,\"MLS\":false}]");
 
-            var controller = new AcquisitionControllerDevice("Controller", dir, dir, new SoftwareAcquisitionControllerDriver(dir, "Controller_Driver.json"));
+            var controller = new AcquisitionControllerDevice("Controller", dir, dir, driver ?? new SoftwareAcquisitionControllerDriver(dir, "Controller_Driver.json"));
             Start(controller);
             Assert.Null(controller.LoadUserSettings(dir));
             return controller;
@@ -102,6 +103,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Model1WithoutModulesTakesEachSheetsOwnOffset()
+        {
+            File.WriteAllText(Path.Combine(dir, "Driver.json"), "{\"Delay\":0}");
+            var driver = new RecordingDriver(new SoftwareAcquisitionControllerDriver(dir, "Driver.json"));
+            var controller = CreateController("ILM_1", driver);
+            Assert.Null(controller.Acquire("Blue", "Fast", true, false, true, true).CommandError);
+
+            // Sheet 2 centres on -0.1 V + Offset2 (-2) × 0.02 V, its 1 V sweep starting 0.5 V below.
+            Assert.Equal(-0.64, driver.Commands.Last().AO[2][0].Vo, 9);
+            Assert.Equal(-0.36, driver.Commands.Last().AO[0][0].Vo, 9);
+        }
+
+        [Fact]
         public void AcquiresAndPhotomanipulatesOnModel2WithItsModules()
         {
             var controller = CreateController("ILM_2");
@@ -133,6 +147,7 @@ namespace Tests
                 DelayBefore = 1, DelayAfter = 1, Illumin1Enable = true, Illumin2Enable = false, Illumin1Offset = 2,
                 IlluminIntensities = new Dictionary<string, double> { { "488", 40 }, { "561", 0 } }
             };
+            Assert.Null(parameters.Validate());
             var command = parameters.CalculateAcquisitionCommand(new SoftwareAcquisitionControllerDriver(WriteDriver(), "Driver.json"), LoadSettings("ILM_1"));
 
             // 1 ms before, 20 ms exposure, 1 ms after and 5 µs to stop.
@@ -150,6 +165,11 @@ namespace Tests
             var ablation = parameters.CalculateLaserAblationUVCommand(new SoftwareAcquisitionControllerDriver(WriteDriver(), "Driver.json"), LoadSettings("ILM_1"), 2);
             AssertDO(ablation.DO[5], (100, 1), (900, 0), (100, 1), (900, 0));
             AssertDO(ablation.DO[2], (1995, 1), (5, 0));
+            var none = parameters.CalculateLaserAblationUVCommand(new SoftwareAcquisitionControllerDriver(WriteDriver(), "Driver.json"), LoadSettings("ILM_1"), 0);
+            Assert.Empty(none.DO[2]);
+
+            parameters.ExposureTime = 5;
+            Assert.Equal("Exposure time must be between 10ms and 1s.", parameters.Validate());
         }
 
         [Fact]
@@ -158,20 +178,52 @@ namespace Tests
             var parameters = new AcquisitionParametersILM2
             {
                 ExposureTime = 100, ScanRange = 50, Camera1Enabled = true, Camera2Enabled = false,
-                Illumin1Scanner1Offset = 0.3, Illumin1TranslationZ = 10, Illumin1Scanner2Offset = 0.5,
+                Illumin1Scanner1Offset = 0.3, Illumin1TranslationZ = 10, Illumin1Scanner2Offset = 0.5, Illumin1RotationX = 10,
                 Illumin2Scanner1Offset = -0.3, Illumin2TranslationZ = 10, Illumin2Scanner2Offset = -0.5,
                 IlluminIntensities = new Dictionary<string, double> { { "488", 40 } }
             };
             var command = parameters.CalculateAcquisitionCommand(new SoftwareAcquisitionControllerDriver(WriteDriver(), "Driver.json"), LoadSettings("ILM_2"));
 
-            // Side 1 sweeps 0 V to 1 V in 50 ms, 5 ms to switch, side 2 sweeps 0 V to -1 V.
-            AssertAO(command.AO[7], (50000, 0, 2e-5), (5000, 1, -2e-4), (50000, 0, -2e-5), (5, -1, 0));
+            // Side 1 sweeps -0.3 V to 0.7 V in 50 ms (its rotation takes 10 × 0.03 V off scanner 2),
+            // 5 ms to switch, side 2 sweeps 0 V to -1 V.
+            AssertAO(command.AO[7], (50000, -0.3, 2e-5), (5000, 0.7, -1.4e-4), (50000, 0, -2e-5), (5, -1, 0));
             AssertAO(command.AO[6], (50000, 0.4, 0), (5000, 0.4, -1.2e-4), (50005, -0.2, 0));
             AssertDO(command.DO[3], (50000, 1), (5000, 0), (50000, 1), (5, 0));
             AssertAO(command.AO[4], (100000, 2, 0), (5000, 2, 0), (5, 0, 0));
             AssertDO(command.DO[0], (105000, 1), (5, 0));
             AssertDO(command.DO[1], (105000, 0), (5, 0));
             AssertDO(command.DO[2], (100000, 1), (5000, 1), (5, 0));
+        }
+
+        [Fact]
+        public void PhotomanipulationStartsWhereTheReadoutLeftTheMirrors()
+        {
+            var parameters = new AcquisitionParametersILM2
+            {
+                Illumin2Enable = false, Illumin1Scanner1Offset = 0.3, Illumin1Scanner2Offset = 0.5,
+                Illumin1Scanner3Offset = 0.7, Illumin1Scanner4Offset = 0.9, PhotomanScanner1Offset = 1
+            };
+            var driver = new SoftwareAcquisitionControllerDriver(WriteDriver(), "Driver.json");
+            var readout = parameters.CalculateReadoutCommand(driver, LoadSettings("ILM_2"));
+            var start = parameters.CalculatePhotomanStartCommand(driver, LoadSettings("ILM_2"));
+
+            // Scanners 1 to 4 on AO 6 to 9 end the readout at side 1 and ramp on from there.
+            Assert.Equal(new[] { 0.3, 0.5, 0.7, 0.9 }, Enumerable.Range(6, 4).Select(i => Math.Round(readout.AO[i].Last().Vo, 9)));
+            Assert.Equal(new[] { 0.3, 0.5, 0.7, 0.9 }, Enumerable.Range(6, 4).Select(i => Math.Round(start.AO[i][0].Vo, 9)));
+        }
+
+        [Fact]
+        public void RTC100ProgramsAsManyChannelsAsConfigured()
+        {
+            string settings = "{\"IPAddress\":\"127.0.0.1\",\"Port\":5000,\"AOCount\":2,\"AOVoltages\":[\"0to5V\",\"-5to5V\"],\"AOOffsetEncoding\":[false,true],\"DOCount\":3}";
+            File.WriteAllText(Path.Combine(dir, "RTC.json"), settings);
+            var command = new RTC100AcquisitionControllerDriver(dir, "RTC.json").GetNewAcquisitionCommand(100);
+            command.ProgramAOChannel(1, new List<AcquisitionAOCommand> { new AcquisitionAOCommand(100, -5, 0) });
+
+            // Header, 2 AO blocks of 4 bytes and one 8-byte entry each, 3 DO blocks with a 4-byte entry.
+            byte[] program = RTC100Commands.OutputCommand(command, Json.LoadFromJsonString<RTC100AcquisitionControllerSettings>(settings));
+            Assert.Equal(8 + 2 * 12 + 3 * 8, program.Length);
+            Assert.Equal(1, BitConverter.ToUInt16(program, 8 + 12 + 6));
         }
 
         [Fact]
@@ -195,6 +247,24 @@ namespace Tests
             parameters.PhotomanRegionType = PhotomanRegionType.Point;
             var point = parameters.CalculatePhotomanipulateCommand(new SoftwareAcquisitionControllerDriver(WriteDriver(), "Driver.json"), LoadSettings("ILM_2"));
             AssertAO(point.AO[6], (20000, 1, 0), (9995, 1, 0), (5, 1, 0));
+        }
+
+        /// <summary>
+        /// Keeps every program that the device sends to the software driver.
+        /// </summary>
+        private sealed class RecordingDriver : IAcquisitionControllerDriver
+        {
+            private readonly SoftwareAcquisitionControllerDriver driver;
+            public readonly List<AcquisitionCommand> Commands = new List<AcquisitionCommand>();
+
+            public RecordingDriver(SoftwareAcquisitionControllerDriver driver) { this.driver = driver; }
+
+            public DriverResult Acquire(AcquisitionCommand command) { Commands.Add(command); return driver.Acquire(command); }
+            public AcquisitionCommand GetNewAcquisitionCommand(int T) => driver.GetNewAcquisitionCommand(T);
+            public DriverResult Connect() => driver.Connect();
+            public DriverResult Disconnect() => driver.Disconnect();
+            public DriverResult Ping() => driver.Ping();
+            public string Update() => driver.Update();
         }
 
         private string WriteDriver()

@@ -295,8 +295,7 @@ namespace DeviceAcquisitionController.Devices
                 }
                 else
                 {
-                    // When module 2 is absent, its offset is taken from Offset1, not Offset2.
-                    parameters.Illumin2Offset = parametersExpos.Offset1;
+                    parameters.Illumin2Offset = parametersExpos.Offset2;
                     parameters.Illumin2Rotation = 0;
                     parameters.Illumin2Scanner1Offset = 0;
                     parameters.Illumin2Scanner2Offset = 0;
@@ -500,11 +499,9 @@ namespace DeviceAcquisitionController.Devices
             {
                 var commandPhotoman = parameters.CalculatePhotomanipulateCommand(this.acquisitionControllerDriver, this.deviceSettings);
                 // With zero repetitions the region program is never sent, and the result of the
-                // start program is reported.
-                for (int i = 0; i < repetitions; i++)
+                // start program is reported. The first failing repetition ends the loop.
+                for (int i = 0; i < repetitions && acqusitionResult.CommandError == null; i++)
                 {
-                    // Each repetition overwrites the previous result, so only the last error is
-                    // reported.
                     acqusitionResult = acquisitionControllerDriver.Acquire(commandPhotoman);
                 }
             }

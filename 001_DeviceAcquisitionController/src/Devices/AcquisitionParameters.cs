@@ -97,8 +97,6 @@ namespace DeviceAcquisitionController.Devices
 
             //Calculate Inputs to board based on command parameters
             int t = DelayBefore * 1000; //Zeit zwischen Anfang Experiment und Kamerabelichtung in Mikrosekunden
-            // This multiplies by 1000, while Validate accepts 10000 to 1000000, so these two
-            // methods read ExposureTime in different units.
             int d = (int)ExposureTime * 1000; //Belichtungszeit in Mikrosekunden
             int x = DelayAfter * 1000; //Zeit zwischen Belichtungsende und Stoppen des Experiments in Mikrosekunden
             // Each channel's segments sum to T, e.g. t=1000, d=20000, x=0 gives T=21005 with 5
@@ -267,9 +265,12 @@ namespace DeviceAcquisitionController.Devices
 
             //Digital line for camera trigger
             System.Collections.Generic.List<AcquisitionDOCommand> frameCommands = new System.Collections.Generic.List<AcquisitionDOCommand>();
-            // Marker overlaps the low tail of the last pulse and needs T of at least 5.
-            frameCommands.Add(new AcquisitionDOCommand(T - 5, 1)); //goes high
-            frameCommands.Add(new AcquisitionDOCommand(5, 0)); //final state
+            // Marker overlaps the low tail of the last pulse; a zero-length program has none.
+            if (T > 0)
+            {
+                frameCommands.Add(new AcquisitionDOCommand(T - 5, 1)); //goes high
+                frameCommands.Add(new AcquisitionDOCommand(5, 0)); //final state
+            }
             command.ProgramDOChannel(settings.FrameDOChannel, frameCommands);
 
             return command;
@@ -280,7 +281,7 @@ namespace DeviceAcquisitionController.Devices
         public string Validate() {
             if (ExposureTime is null) {
                 return "Exposure time must be set.";
-            } else if (ExposureTime < 10000 || ExposureTime > 1000000) {
+            } else if (ExposureTime < 10 || ExposureTime > 1000) {
                 return "Exposure time must be between 10ms and 1s.";
             }
             return null;

@@ -111,7 +111,7 @@ namespace DeviceAcquisitionController.Devices
             // Scanner1:
 
             var scanner1Commands = new List<AcquisitionAOCommand>();
-            ProgramStoppedScannerReadout(scanner1Commands, readoutTime, Scanner1PositionV, Scanner1Illum1V, Scanner1Illum2V);
+            Scanner1PositionV = ProgramStoppedScannerReadout(scanner1Commands, readoutTime, Scanner1PositionV, Scanner1Illum1V, Scanner1Illum2V);
             command.ProgramAOChannel(settings.Scanner1AO, scanner1Commands);
 
             // Scanner2:
@@ -126,25 +126,27 @@ namespace DeviceAcquisitionController.Devices
                 // when the segment ends.
                 scanner2Commands.Add(new AcquisitionAOCommand(readoutTime, Scanner2PositionV, deltaV / readoutTime));
                 scanner2Commands.Add(new AcquisitionAOCommand(5, Scanner2Illum1StartV, 0));
+                Scanner2PositionV = Scanner2Illum1StartV;
             }
             if (!Illumin1Enable && Illumin2Enable)
             {
                 double deltaV = Scanner2Illum2StartV - Scanner2PositionV;
                 scanner2Commands.Add(new AcquisitionAOCommand(readoutTime, Scanner2PositionV, deltaV / readoutTime));
                 scanner2Commands.Add(new AcquisitionAOCommand(5, Scanner2Illum2StartV, 0));
+                Scanner2PositionV = Scanner2Illum2StartV;
             }
             command.ProgramAOChannel(settings.Scanner2AO, scanner2Commands);
 
             //Scanner 3
 
             var scanner3Commands = new List<AcquisitionAOCommand>();
-            ProgramStoppedScannerReadout(scanner3Commands, readoutTime, Scanner3PositionV, Scanner3Illum1V, Scanner3Illum2V);
+            Scanner3PositionV = ProgramStoppedScannerReadout(scanner3Commands, readoutTime, Scanner3PositionV, Scanner3Illum1V, Scanner3Illum2V);
             command.ProgramAOChannel(settings.Scanner3AO, scanner3Commands);
 
             // Scanner 4
 
             var scanner4Commands = new List<AcquisitionAOCommand>();
-            ProgramStoppedScannerReadout(scanner4Commands, readoutTime, Scanner4PositionV, Scanner4Illum1V, Scanner4Illum2V);
+            Scanner4PositionV = ProgramStoppedScannerReadout(scanner4Commands, readoutTime, Scanner4PositionV, Scanner4Illum1V, Scanner4Illum2V);
             command.ProgramAOChannel(settings.Scanner4AO, scanner4Commands);
 
             // Illuminations:
@@ -391,7 +393,7 @@ namespace DeviceAcquisitionController.Devices
 
             // Scanner 2: Illum1: -,-, Illum2: -,+
             Scanner2Illum1RangeV = ScanRange * settings.Scanner2Factor;
-            Scanner2Illum1StartV += -1 * Illumin1TranslationX * settings.Scanner2Factor + Illumin1RotationX * settings.Scanner3Factor - Scanner2Illum1RangeV / 2;
+            Scanner2Illum1StartV += -1 * Illumin1TranslationX * settings.Scanner2Factor + -1 * Illumin1RotationX * settings.Scanner3Factor - Scanner2Illum1RangeV / 2;
             Scanner2Illum1EndV = Scanner2Illum1StartV + Scanner2Illum1RangeV;
             Scanner2Illum2RangeV = Scanner2Illum1RangeV;
             // Side 2 starts half a range above its centre because it sweeps downward.

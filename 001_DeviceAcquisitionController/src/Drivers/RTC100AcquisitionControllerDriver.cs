@@ -130,9 +130,8 @@ namespace DeviceAcquisitionController.Drivers
 
         public AcquisitionCommand GetNewAcquisitionCommand(int T)
         {
-            // Every command is created with 12 analogue and 12 digital channels, whatever AOCount
-            // is in the configuration.
-            return new AcquisitionCommand(T, 12, 12);
+            // One channel list for each analogue and digital channel of the configuration.
+            return new AcquisitionCommand(T, settings.AOCount, settings.DOCount);
         }
 
         /// <summary>
