@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using BitMiracle.LibTiff.Classic;
 using DeviceCamera.Devices;
 using DeviceCamera.Drivers;
 using DeviceCamera.ImageData;
+using DeviceCamera.ImageWriters;
+using DeviceCamera.Mvvm;
+using MicroscopeCommon.Utilities;
 using MicroscopeInterfaces.Drivers;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -53,10 +58,10 @@ namespace Tests
         /// <summary>
         /// Acquires the planes of channels GFP and RFP as the scheduler does, and waits for the end.
         /// </summary>
-        private void Acquire(int planes, bool twoChannels = true)
+        private void Acquire(int planes, bool twoChannels = true, string position = "Well1")
         {
             var channels = twoChannels ? new List<int> { 0, 1 } : new List<int> { 0 };
-            var settings = new AcquisitionSettings(planes, "Well1", "Set1", new List<List<int>> { channels },
+            var settings = new AcquisitionSettings(planes, position, "Set1", new List<List<int>> { channels },
                 new List<List<int>> { channels.Select(c => 0).ToList() },
                 twoChannels ? new List<string> { "GFP", "RFP" } : new List<string> { "GFP" },
                 twoChannels ? new List<ImageColor> { ImageColor.Green, ImageColor.Red } : new List<ImageColor> { ImageColor.Green },
@@ -181,9 +186,11 @@ namespace Tests
         public void SavesOmeTiffStacksWithTheirCompanionFile()
         {
             CreateCamera("{\"Name\":\"Disk\",\"Path\":\"{path}\",\"Directory\":\"[P]_[S]\",\"File\":\"[T]_[CH]\",\"Format\":\"OME-TIFF Stack\",\"Compression\":\"None\",\"Autosave\":true}");
-            Acquire(2);
+            // A position name of over 100 characters, some of them taking two bytes in UTF-8.
+            string position = "Wéll & " + new string('µ', 100);
+            Acquire(2, position: position);
 
-            string folder = Path.Combine(storage, "Run", "Well1_Set1");
+            string folder = Path.Combine(storage, "Run", position + "_Set1");
             Assert.False(Directory.Exists(folder + "_max"));
             using (Tiff tiff = Tiff.Open(Path.Combine(folder, "0001_RFP.tif"), "r"))
             {
@@ -196,19 +203,148 @@ namespace Tests
             }
 
             string companion = File.ReadAllText(Path.Combine(folder, "ome-tiff.companion.ome"));
+            Assert.Equal(position + "_Set1", (string)XDocument.Parse(companion).Root.Elements().First().Attribute("Name"));
+            Assert.Contains("SizeT=\"1\"", companion);
             Assert.Contains("SizeX=\"32\" SizeY=\"16\" SizeZ=\"2\" SizeC=\"2\"", companion);
             Assert.Contains("FileName=\"0001_GFP.tif\"", companion);
             Assert.Contains("FileName=\"0001_RFP.tif\"", companion);
         }
 
         [Fact]
+        public void AcquiresAndSavesAgainAfterAFailedAcquisition()
+        {
+            CreateCamera("{\"Name\":\"Disk\",\"Path\":\"{path}\",\"Directory\":\"[P]_[S]_[CH]\",\"File\":\"[T]_[Z]\",\"Format\":\"TIFF Image\",\"Compression\":\"None\",\"Autosave\":true}");
+            // With neither view the driver throws once the acquisition has started.
+            var broken = new AcquisitionSettings(2, "Well1", "Set1", new List<List<int>> { new List<int> { 0 } }, new List<List<int>> { new List<int> { 0 } },
+                new List<string> { "GFP" }, new List<ImageColor> { ImageColor.Green }, false, false) { Directory = "Run" };
+            Assert.Null(camera.AcquireStart(broken).CommandError);
+            Assert.StartsWith("View one must be enabled.", camera.WaitReady().CommandError);
+
+            Acquire(2);
+            Assert.True(File.Exists(Path.Combine(storage, "Run", "Well1_Set1_RFP", "0001_0002.tif")));
+            Assert.Equal(2, camera.Buffer.GetImageSavedCount(1));
+        }
+
+        [Fact]
+        public void PixelValuesFollowTheBytesPerPixel()
+        {
+            var size = new ImageSize(2, 2, 1, 1, 1);
+            var metadata = new ImageMetadata("Well1", "Set1", 1, null, 0.5, 0.5, null, null);
+            foreach (int pixelBytes in new[] { 1, 2 })
+            {
+                var buffer = new ImageBuffer(size, pixelBytes);
+                buffer.SetSize(size, new List<string> { "GFP" }, new List<ImageColor> { ImageColor.Green }, metadata);
+                buffer.WriteImage(0, 0, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+                // The last pixel: byte 4 alone, or bytes 7 and 8 as a little-endian word.
+                Assert.Equal(pixelBytes == 1 ? 4 : 8 * 256 + 7, buffer.GetPixelValue(0, 1, 1, 1, 1));
+            }
+        }
+
+        [Fact]
+        public void MagnificationMustBeNumericToSaveCameraSettings()
+        {
+            CreateCamera(NoSaving);
+            var settings = new CameraSettingsViewModel(camera.CameraSettings.GetItem("Small"), camera.CameraSettings, 64, 48);
+            settings.MagFactor = "x1.5";
+            Assert.False(settings.SaveCommand.CanExecute(null));
+            settings.MagFactor = "1,5";
+            Assert.True(settings.SaveCommand.CanExecute(null));
+        }
+
+        [Fact]
+        public void WritersReportFilesTheyCanNotOpenAndStartAfreshAfterwards()
+        {
+            var metadata = new ImageMetadata("Well1", "Set1", 1, null, 0.5, 0.5, null, null);
+            var names = new List<string> { "GFP", "RFP" };
+            var colors = new List<ImageColor> { ImageColor.Green, ImageColor.Red };
+            byte[] plane = Enumerable.Range(0, 16).Select(i => (byte)i).ToArray();
+            var settings = Json.LoadFromJsonString<DeviceSettings>("{\"BufferLength\":4,\"Channels\":2,\"MagFactors\":[1.0]}");
+
+            // OME-TIFF: the second channel's file is taken by a folder, then freed.
+            var ome = new OMETiffStackWriter(settings);
+            string folder = Path.Combine(storage, "Well1_Set1");
+            string taken = Path.Combine(folder, "0001_RFP.tif");
+            Directory.CreateDirectory(taken);
+            Assert.Equal("Could not open file '" + taken + "' for writing.", ome.InitializeWriting(storage, "[P]_[S]", "[T]_[CH]", "None", false, 4, 2, 1, 2, metadata, names, colors));
+            Directory.Delete(taken);
+            Assert.Null(ome.InitializeWriting(storage, "[P]_[S]", "[T]_[CH]", "None", false, 4, 2, 1, 2, metadata, names, colors));
+            Assert.Null(ome.WriteImage(plane, 1, 16));
+            Assert.Null(ome.FinalizeWriting());
+            using (Tiff tiff = Tiff.Open(taken, "r"))
+            {
+                Assert.Equal(plane, ReadPage(tiff, 4, 2));
+            }
+            Directory.CreateDirectory(Path.Combine(storage, "Well2_Set1", "ome-tiff.companion.ome"));
+            Assert.Equal("Could not create ome-tiff companion file.",
+                ome.InitializeWriting(storage, "[P]_[S]", "[T]_[CH]", "None", false, 4, 2, 1, 2, new ImageMetadata("Well2", "Set1", 1, null, 0.5, 0.5, null, null), names, colors));
+
+            // TIFF stack: the projection folder is taken by a file, then the projection itself by
+            // a folder.
+            var stack = new TiffStackWriter();
+            string max = Path.Combine(storage, "Well1_Set1_GFP_max");
+            File.WriteAllText(max, "");
+            Assert.Equal("Could not write image. Could not create directory '" + max + "'.",
+                stack.InitializeWriting(storage, "[P]_[S]_[CH]", "[T]", "None", true, 4, 2, 1, 2, metadata, names, colors));
+            Assert.Null(stack.FinalizeWriting());
+            File.Delete(max);
+            Directory.CreateDirectory(Path.Combine(max, "0001.tif"));
+            Assert.Null(stack.InitializeWriting(storage, "[P]_[S]_[CH]", "[T]", "None", true, 4, 2, 1, 2, metadata, names, colors));
+            Assert.Null(stack.WriteImage(plane, 0, 16));
+            Assert.Equal("Could not open file '" + Path.Combine(max, "0001.tif") + "' for writing.", stack.FinalizeWriting());
+            using (Tiff tiff = Tiff.Open(Path.Combine(storage, "Well1_Set1_GFP", "0001.tif"), "r"))
+            {
+                Assert.Equal(plane, ReadPage(tiff, 4, 2));
+            }
+
+            // TIFF image: the plane's file is taken by a folder.
+            var image = new TiffImageWriter();
+            Directory.CreateDirectory(Path.Combine(storage, "Well1_Set1_RFP", "0001_0001.tif"));
+            Assert.Null(image.InitializeWriting(storage, "[P]_[S]_[CH]", "[T]_[Z]", "None", false, 4, 2, 1, 2, metadata, names, colors));
+            Assert.Equal("Could not open file '" + Path.Combine(storage, "Well1_Set1_RFP", "0001_0001.tif") + "' for writing.", image.WriteImage(plane, 1, 16));
+        }
+
+        [Fact]
+        public void ImageSaverAbortsALeftOverSaveBeforeTheNext()
+        {
+            var size = new ImageSize(4, 2, 2, 1, 1);
+            var buffer = new ImageBuffer(size, 2);
+            byte[] plane = new byte[16];
+            using (var saver = new ImageSaver(Json.LoadFromJsonString<DeviceSettings>("{\"BufferLength\":4,\"Channels\":1,\"MagFactors\":[1.0]}")))
+            {
+                Assert.True(Task.Run(() => saver.AbortSavingImages()).Wait(5000));
+
+                // The first save gets one plane of two and is left waiting for the second.
+                foreach (string position in new[] { "Well1", "Well2" })
+                {
+                    buffer.SetSize(size, new List<string> { "GFP" }, new List<ImageColor> { ImageColor.Green }, new ImageMetadata(position, "Set1", 1, null, 0.5, 0.5, null, null));
+                    saver.StartSavingImages(storage, "[P]_[S]_[CH]", "[T]_[Z]", "TIFF Image", "None", false, position, "Set1", 1, buffer);
+                    buffer.WriteImage(0, 0, plane);
+                }
+                buffer.WriteImage(0, 0, plane);
+                Assert.True(Task.Run(() => saver.WaitSavingComplete()).Wait(5000));
+                Assert.True(File.Exists(Path.Combine(storage, "Well2_Set1_GFP", "0001_0002.tif")));
+                Assert.False(File.Exists(Path.Combine(storage, "Well1_Set1_GFP", "0001_0002.tif")));
+            }
+        }
+
+        [Fact]
+        public void HamamatsuDriverRunsOnTheView2CameraAlone()
+        {
+            var driver = CreateHamamatsuDriver("\"View1Camera1\":null,\"View2Camera1\":\"000123\"");
+            Assert.Null(driver.Connect().CommandError);
+            Assert.Equal(64, driver.AOIWidth);
+            Assert.Null(driver.ReadSensorTemperature(out double temperature).CommandError);
+            Assert.Equal(-20, temperature);
+            Assert.Null(driver.Update());
+            Assert.Null(driver.Disconnect().CommandError);
+            Assert.NotNull(driver.ReadSensorTemperature(out _).CommandError);
+            Environment.SetEnvironmentVariable("DCAM4_CAMERAS", null);
+        }
+
+        [Fact]
         public void HamamatsuDriverAcquiresFromTheDcamStandIn()
         {
-            Environment.SetEnvironmentVariable("DCAM4_CAMERAS", "000123;000777");
-            File.WriteAllText(Path.Combine(dir, "Hamamatsu_Driver.json"),
-                "{\"DriverType\":\"HamamatsuCameraDriver\",\"View1Camera1\":\"000777\",\"BufferLength\":4,\"SensorWidth\":64,\"SensorHeight\":48}");
-            // The driver class is internal: the loader builds it by name.
-            var driver = (ICameraDriver)Activator.CreateInstance(Type.GetType("DeviceCamera.Drivers.HamamatsuCameraDriver, DeviceCamera"), dir, "Hamamatsu_Driver.json");
+            var driver = CreateHamamatsuDriver("\"View1Camera1\":\"000777\"");
             CreateCamera(NoSaving, driver);
             Assert.Equal(-20, camera.SensorTemperature);
 
@@ -244,6 +380,18 @@ namespace Tests
             // Growing the area sets its left edge before its width, so the range check passes.
             Assert.Null(driver.SetAOI(64, 48, 0, 0).CommandError);
             Assert.Equal("Width can not be larger than sensor width.", driver.SetAOI(65, 48, 0, 0).CommandError);
+        }
+
+        /// <summary>
+        /// A DCAM driver, with the stand-in's cameras 000123 and 000777, for the views' serials given.
+        /// </summary>
+        private ICameraDriver CreateHamamatsuDriver(string serials)
+        {
+            Environment.SetEnvironmentVariable("DCAM4_CAMERAS", "000123;000777");
+            File.WriteAllText(Path.Combine(dir, "Hamamatsu_Driver.json"),
+                "{\"DriverType\":\"HamamatsuCameraDriver\"," + serials + ",\"BufferLength\":4,\"SensorWidth\":64,\"SensorHeight\":48}");
+            // The driver class is internal: the loader builds it by name.
+            return (ICameraDriver)Activator.CreateInstance(Type.GetType("DeviceCamera.Drivers.HamamatsuCameraDriver, DeviceCamera"), dir, "Hamamatsu_Driver.json");
         }
 
         /// <summary>

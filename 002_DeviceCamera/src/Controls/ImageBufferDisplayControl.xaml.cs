@@ -122,11 +122,11 @@ namespace DeviceCamera.Controls
                     double lineLength = viewModel.PhotomanipulationRegion.Width;
                     rotation = viewModel.PhotomanipulationRegion.Rotation;
 
-                    string scalex = lineLength.ToString();
-                    string halfWidth = (lineLength / 2).ToString();
+                    string scalex = lineLength.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string halfWidth = (lineLength / 2).ToString(System.Globalization.CultureInfo.InvariantCulture);
                     // Line region: a segment of the given width centred on the origin with a
-                    // triangle at each end, e.g. width 100 runs from -50 to +50. The text comes
-                    // from ToString, which follows the current culture.
+                    // triangle at each end, e.g. width 100 runs from -50 to +50. Path markup
+                    // takes invariant numbers.
                     pathData = "M 0 0 l -" + halfWidth + " 0 l -20 -10 l 0 20 l 20 -10 l " + scalex + " 0 l 20 10 l 0 -20 l -20 10 Z";
                 }
 
@@ -511,14 +511,15 @@ namespace DeviceCamera.Controls
         private void PhotomanipulationPath_MouseEnter(object sender, MouseEventArgs e)
         {
             var path = (Path)sender;
-            // The hover adds one base stroke width, and leaving removes the same amount.
-            path.StrokeThickness += PathStrokeThickness;
+            // The hover doubles the stroke at the current zoom, and leaving sets it back, so a zoom
+            // in between cannot leave it too thin.
+            path.StrokeThickness = 2 * PathStrokeThickness / viewModel.ViewTransform.Zoom;
         }
 
         private void PhotomanipulationPath_MouseLeave(object sender, MouseEventArgs e)
         {
             var path = (Path)sender;
-            path.StrokeThickness -= PathStrokeThickness;
+            path.StrokeThickness = PathStrokeThickness / viewModel.ViewTransform.Zoom;
         }
 
         private void PhotomanipulationPath_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

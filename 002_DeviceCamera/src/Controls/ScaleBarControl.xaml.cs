@@ -30,10 +30,10 @@ namespace DeviceCamera.Controls
         private static void OnImageDisplayChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var s = d as ScaleBarControl;
-            // Setting ImageDisplay to null returns early, so the panel keeps the scale bar model
-            // built from the previous display instead of clearing it.
+            // Setting ImageDisplay to null clears the scale bar of the previous display.
             if(s.ImageDisplay == null)
             {
+                s.ScaleBarContainer.DataContext = null;
                 return;
             }
 

@@ -27,7 +27,7 @@ namespace DeviceCamera.Devices
 
         private ImageBuffer imageBuffer;
         private ManualResetEventSlim writeThreadWakeUpEvent = new ManualResetEventSlim(false);
-        private ManualResetEventSlim writeThreadFinishedEvent = new ManualResetEventSlim(false);
+        private ManualResetEventSlim writeThreadFinishedEvent = new ManualResetEventSlim(true);
         private Thread writeThread;
         private bool writeThreadTerminate;
 
@@ -52,6 +52,10 @@ namespace DeviceCamera.Devices
         public string StartSavingImages(string path, string directory, string file, string format, string compression,
             bool project, string positionName, string settingsName, int timePoint, ImageBuffer imageBuffer)
         {
+            // A save still running, left by an acquisition that ended without waiting for it or
+            // aborting it, is aborted first, so its fields and its finished signal stay its own.
+            AbortSavingImages();
+
             storagePath = path;
             storageDirectory = directory;
             storageFile = file;
@@ -84,8 +88,7 @@ namespace DeviceCamera.Devices
         }
 
         /// <summary>
-        /// Blocks until the current save finishes. If no save was started since construction, this
-        /// waits until one is started and finishes.
+        /// Blocks until the current save finishes. If no save is running, this returns at once.
         /// </summary>
         public string WaitSavingComplete()
         {
@@ -224,9 +227,10 @@ namespace DeviceCamera.Devices
                 }
 
                 IImageWriter imageWriter = GetImageWriter(storageFormat);
-                imageWriter.InitializeWriting(storagePath, storageDirectory, storageFile, storageCompression, 
+                // A writer that could not open its files writes nothing; it is still finalized.
+                end = imageWriter.InitializeWriting(storagePath, storageDirectory, storageFile, storageCompression, 
                     storageProject, imageBuffer.Size.Width, imageBuffer.Size.Height, imageBuffer.Size.Planes, 
-                    imageBuffer.PixelBytes, imageBuffer.GetMetadata(), names, colors);
+                    imageBuffer.PixelBytes, imageBuffer.GetMetadata(), names, colors) != null;
 
                 // Polls the buffer repeatedly, writing whatever images have arrived since the last
                 // pass, until all planes are written or an abort is requested.

@@ -169,6 +169,10 @@ namespace DeviceCamera.Drivers
             channelCount = 0;
             cameraCount = 0;
             var cameraSequenceIndex = 0;
+            if (cameraSequence.Count != channelSequence.Count)
+            {
+                return false;
+            }
             foreach (var sequence in channelSequence)
             {
                 // Camera groups are paired with channel groups by position, so cameraSequence is

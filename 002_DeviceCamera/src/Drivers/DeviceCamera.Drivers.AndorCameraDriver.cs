@@ -316,12 +316,14 @@ namespace DeviceCamera.Drivers
             {
                 if (AndorSDK3.QueueBuffer(this.cameraOneHandle, this.bufferAlignedArray[i], (int)this.bufferSize) != AndorSDK3.AT_SUCCESS)
                 {
+                    AndorSDK3.Flush(this.cameraOneHandle);
                     return new DriverResult("Error while queueing buffer.");
                 }
             }
 
             if (AndorSDK3.Command(this.cameraOneHandle, "Acquisition Start") != AndorSDK3.AT_SUCCESS)
             {
+                AndorSDK3.Flush(this.cameraOneHandle);
                 return new DriverResult("Error while starting acquisition.");
             }
             Thread.Sleep(this.ReadoutTime);  // "The time it takes to start acquisition is the readout time for some reason."

@@ -386,9 +386,7 @@ namespace DeviceCamera.Drivers
 
         public string Update()
         {
-            // A not-connected result is returned whenever view 1 is absent, so the view 2 idle
-            // check is then skipped.
-            if (!view1camera1Connected)
+            if (!view1camera1Connected && !view2camera1Connected)
             {
                 return "The camera device is not connected.";
             }
@@ -420,10 +418,13 @@ namespace DeviceCamera.Drivers
         public DriverResult ReadSensorTemperature(out double t)
         {
             double temp = 0;
-            // Only the view 1 camera's temperature is read, and the result reports success
-            // whatever err holds.
-            DCAMERR err = dcamprop.getvalue(view1camera1Handle, DCAMIDPROP.SENSORTEMPERATURE, ref temp);
+            // The view 1 camera's temperature is read, or the view 2 camera's when it is alone.
+            DCAMERR err = dcamprop.getvalue(view1camera1Connected ? view1camera1Handle : view2camera1Handle, DCAMIDPROP.SENSORTEMPERATURE, ref temp);
             t = temp;
+            if (err.failed())
+            {
+                return DriverResult.ResultDeviceError("Error while reading camera sensor temperature.");
+            }
             return DriverResult.ResultSuccess();
         }
 
@@ -790,12 +791,12 @@ namespace DeviceCamera.Drivers
                                 string err1 = GetCameraImage(view1camera1Handle, ref view1camera1FrameCount, ref view1camera1NewestFrame, ref view1camera1TransferredCount, out bufFrame1);
                                 if (err1 != null)
                                 {
-                                    // On failure, both Started flags are cleared even if only one
-                                    // camera was stopped. This forces the next AcquireInitialize
-                                    // to restart capture and reset the counters, rather than
-                                    // continue from stale frame counts.
+                                    // On failure, both cameras are stopped and their Started flags
+                                    // cleared. This forces the next AcquireInitialize to restart
+                                    // capture and reset the counters, rather than continue from
+                                    // stale frame counts.
                                     dcamcap.stop(view1camera1Handle);
-                                    if (view2 || cam1used)
+                                    if (view2camera1Started)
                                     {
                                         dcamcap.stop(view2camera1Handle);
                                     }
@@ -812,7 +813,7 @@ namespace DeviceCamera.Drivers
                                 string err2 = GetCameraImage(view2camera1Handle, ref view2camera1FrameCount, ref view2camera1NewestFrame, ref view2camera1TransferredCount, out bufFrame2);
                                 if (err2 != null)
                                 {
-                                    if (cam0used)
+                                    if (view1camera1Started)
                                     {
                                         dcamcap.stop(view1camera1Handle);
                                     }
@@ -833,7 +834,7 @@ namespace DeviceCamera.Drivers
                             string err = GetCameraImage(view2camera1Handle, ref view2camera1FrameCount, ref view2camera1NewestFrame, ref view2camera1TransferredCount, out bufFrame);
                             if (err != null)
                             {
-                                if (view1 && cam0used)
+                                if (view1camera1Started)
                                 {
                                     dcamcap.stop(view1camera1Handle);
                                 }
@@ -942,8 +943,8 @@ namespace DeviceCamera.Drivers
             // Read readout time {s}.
             double readoutTime = 0;
             // The readout time is re-read after every AOI change, because it depends on the area
-            // size.
-            DCAMERR err = dcamprop.getvalue(view1camera1Handle, DCAMIDPROP.TIMING_READOUTTIME, ref readoutTime);
+            // size. The view 2 camera gives it when it is alone.
+            DCAMERR err = dcamprop.getvalue(view1camera1Connected ? view1camera1Handle : view2camera1Handle, DCAMIDPROP.TIMING_READOUTTIME, ref readoutTime);
             if (err.failed())
             {
                 return false;
@@ -982,12 +983,14 @@ namespace DeviceCamera.Drivers
             {
                 if (view1camera1Connected)
                 {
+                    if (view1camera1Started) dcamcap.stop(view1camera1Handle);
                     dcambuf.release(view1camera1Handle, 0);
                     dcamdev.close(view1camera1Handle);
                 }
 
                 if (view2camera1Connected)
                 {
+                    if (view2camera1Started) dcamcap.stop(view2camera1Handle);
                     dcambuf.release(view2camera1Handle, 0);
                     dcamdev.close(view2camera1Handle);
                 }

@@ -10,7 +10,10 @@ namespace DeviceCamera.Drivers
     /// </summary>
     class HamamatsuCameraSettings
     {
-        [JsonRequired]
+        /// <summary>
+        /// Must be present, and null when only the view 2 camera is in use.
+        /// </summary>
+        [JsonProperty(Required = Required.AllowNull)]
         public string View1Camera1 { get; set; }
         public bool View1Camera1FlipVertically { get; set; }
         public string View2Camera1 { get; set; }

@@ -141,8 +141,8 @@ namespace DeviceCamera.Drivers
         /// <param name="camera2">If True, camera 2 is used.</param>
         public DriverResult AcquireInitialize(bool camera1, bool camera2)
         {
-            // Only one acquisition may be open at a time. The flag is cleared only when Acquire
-            // runs to completion.
+            // Only one acquisition may be open at a time. Acquire clears the flag whatever its
+            // outcome.
             if (acquisitionStarted)
             {
                 throw new Exception("Acquisition has already been started.");
@@ -165,6 +165,7 @@ namespace DeviceCamera.Drivers
             {
                 throw new Exception("Acquisition has not been started. Start acquisition using AcquireStart before calling Acquire.");
             }
+            acquisitionStarted = false;
             // Each frame is copied whole into the buffer, so the buffer size must equal the
             // current area of interest.
             if(aoiWidth != buffer.Size.Width || aoiHeight != buffer.Size.Height)
@@ -241,13 +242,10 @@ namespace DeviceCamera.Drivers
                     }
                 }
             }
-            // After a stop, acquisitionStarted stays true, so AcquireInitialize cannot be called
-            // again for this instance.
             if (stopAcquisition)
             {
                 return new DriverResult("Acquisition was cancelled before completion.");
             }
-            acquisitionStarted = false;
             return new DriverResult();
         }
     }

@@ -342,8 +342,8 @@ namespace DeviceCamera.ImageData
         }
         /// <summary>
         /// Here view and plane are 1-based while channel, x and y are 0-based. The pixel is read as
-        /// an unsigned 16-bit value at byte offset (y*Width + x)*PixelBytes; e.g. Width 512,
-        /// PixelBytes 2, x 3, y 1 gives offset 1030.
+        /// an unsigned value of PixelBytes bytes at byte offset (y*Width + x)*PixelBytes; e.g.
+        /// Width 512, PixelBytes 2, x 3, y 1 gives offset 1030.
         /// </summary>
         public int? GetPixelValue(int channel, int view, int plane, int x, int y)
         {
@@ -352,7 +352,10 @@ namespace DeviceCamera.ImageData
                 if (Size.Channels < channel + 1 || Size.Planes < plane || Size.Width < x+1 || Size.Height < y+1)
                     return null;
 
-                return (int)BitConverter.ToUInt16(bufferData[view-1][channel][plane-1], (int)(y * PixelBytes * Size.Width + x * PixelBytes));
+                int offset = y * PixelBytes * Size.Width + x * PixelBytes;
+                if (PixelBytes == 1)
+                    return bufferData[view-1][channel][plane-1][offset];
+                return (int)BitConverter.ToUInt16(bufferData[view-1][channel][plane-1], offset);
             }
         }
     }

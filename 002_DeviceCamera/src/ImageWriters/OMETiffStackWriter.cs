@@ -116,11 +116,20 @@ namespace DeviceCamera.ImageWriters
                 // The size argument is a pixel count, not bytes: 512 * 512, while the buffer is
                 // twice that.
                 Int32 ret = Dpcore.dpcore_prepare_image(buffer, with * height, jetrawDevice, 1);
+                Marshal.FreeHGlobal(buffer);
                 if (ret != 0)
                 {
                     jetrawError = "Camera callibration not installed.";
                 }
             }
+        }
+
+        /// <summary>
+        /// Releases the Jetraw staging buffer.
+        /// </summary>
+        ~OMETiffStackWriter()
+        {
+            Marshal.FreeHGlobal(jetrawImageBuffer);
         }
 
         /// <summary>
@@ -174,6 +183,7 @@ namespace DeviceCamera.ImageWriters
                 }
                 catch
                 {
+                    this.FinalizeWriting();
                     return "Could not write image. Could not create directory '" + channelPath + "'.";
                 }
 
@@ -186,6 +196,7 @@ namespace DeviceCamera.ImageWriters
                     }
                     catch
                     {
+                        this.FinalizeWriting();
                         return "Could not write image. Could not create directory '" + channelPath + "_max'.";
                     }
                 }
@@ -211,16 +222,11 @@ namespace DeviceCamera.ImageWriters
 
                     Int32 ret = JetrawTiff.jetraw_tiff_open(tiffFilePath, width, height, imageString, ref jetrawHandle, "w");
 
-                    // On failure the handles opened for earlier channels are closed before
-                    // returning.
+                    // On failure the handles opened for earlier channels are closed and the lists
+                    // cleared before returning.
                     if (ret != 0)
                     {
-                        foreach (IntPtr jetTif in this.channelJetrawTiffFiles)
-                        {
-                            IntPtr jetHandle = jetTif;
-                            JetrawTiff.jetraw_tiff_close(ref jetHandle);
-                        }
-
+                        this.FinalizeWriting();
                         return "Could not open file '" + tiffFilePath + "' for writing.";
                     }
 
@@ -233,11 +239,7 @@ namespace DeviceCamera.ImageWriters
 
                     if (bitMiracleTiffFile == null)
                     {
-                        foreach (Tiff tif in this.channelBitMiracleTiffFiles)
-                        {
-                            tif.Close();
-                        }
-
+                        this.FinalizeWriting();
                         return "Could not open file '" + tiffFilePath + "' for writing.";
                     }
 
@@ -269,6 +271,7 @@ namespace DeviceCamera.ImageWriters
 
             if (error != null)
             {
+                this.FinalizeWriting();
                 return error;
             }
 
@@ -383,13 +386,16 @@ namespace DeviceCamera.ImageWriters
 
         /// <summary>
         /// Saves projections, closes every file, appends a TiffData entry for each channel that got
-        /// a GUID, then resets so InitializeWriting can run again.
+        /// a GUID, then resets so InitializeWriting can run again. A run whose initialization
+        /// failed only has its files closed. Returns the first error or null.
         /// </summary>
         public String FinalizeWriting()
         {
-            if (this.project == true)
+            String error = null;
+
+            if (this.project == true && this.initialized == true)
             {
-                this.SaveMaxProjections();
+                error = this.SaveMaxProjections();
             }
 
             if (this.compression == "Jetraw")
@@ -409,13 +415,13 @@ namespace DeviceCamera.ImageWriters
                 }
             }
 
-            for (Int32 i = 0; i < this.channelNames.Count; i++)
+            for (Int32 i = 0; this.initialized == true && i < this.channelNames.Count; i++)
             {
                 // A channel that never received a LibTiff page has no GUID and is left out of the
                 // companion file.
                 if (this.channelTiffFileGuids[i] != null)
                 {
-                    this.omeXmlWriter.TryAppendTiffData(this.channelTiffFileNames[i], this.channelTiffFileGuids[i], i, this.planes, this.timePoint);
+                    error = error ?? this.omeXmlWriter.TryAppendTiffData(this.channelTiffFileNames[i], this.channelTiffFileGuids[i], i, this.planes, this.timePoint);
                 }
             }
 
@@ -429,7 +435,7 @@ namespace DeviceCamera.ImageWriters
 
             this.initialized = false;
 
-            return null;
+            return error;
         }
 
         /// <summary>
@@ -528,7 +534,7 @@ namespace DeviceCamera.ImageWriters
             return null;
         }
 
-        private void SaveMaxProjections()
+        private String SaveMaxProjections()
         {
             for (Int32 i = 0; i < this.channelNames.Count; i++)
             {
@@ -539,6 +545,11 @@ namespace DeviceCamera.ImageWriters
 
                 using (Tiff tif = Tiff.Open(savePath, "w"))
                 {
+                    if (tif == null)
+                    {
+                        return "Could not open file '" + savePath + "' for writing.";
+                    }
+
                     tif.SetField(TiffTag.IMAGEWIDTH, this.width);
                     tif.SetField(TiffTag.IMAGELENGTH, this.height);
                     tif.SetField(TiffTag.SAMPLESPERPIXEL, 1);
@@ -558,6 +569,8 @@ namespace DeviceCamera.ImageWriters
                     tif.Close();
                 }
             }
+
+            return null;
         }
     }
 }

@@ -80,15 +80,15 @@ namespace DeviceCamera.ImageWriters
                     rgba32 = unchecked((Int32)0xFFFF00FF);
                 }
 
-                String channel = FormattableString.Invariant($"        <Channel ID=\"Channel:{i + 1}\" Name=\"{channelNames[i]}\" Color=\"{rgba32}\" SamplesPerPixel=\"1\"/>");
+                String channel = FormattableString.Invariant($"        <Channel ID=\"Channel:{i + 1}\" Name=\"{System.Security.SecurityElement.Escape(channelNames[i])}\" Color=\"{rgba32}\" SamplesPerPixel=\"1\"/>");
 
                 channelInfoList.Add(channel);
             }
 
             String pixels;
 
-            // SizeT starts as "0"; TryAppendTiffData overwrites it in place at a fixed byte
-            // offset.
+            // SizeT starts as "0"; TryAppendTiffData overwrites it in place, in the spaces that
+            // follow it.
             pixels = $"    <Pixels ID=\"Pixels:1\" SizeT=\"0\"" +
                 FormattableString.Invariant($"      SizeX=\"{width}\" SizeY=\"{height}\" SizeZ=\"{planes}\" SizeC=\"{channelNames.Count}\" PhysicalSizeX=\"{metadata.VoxelXSize}\" PhysicalSizeY=\"{metadata.VoxelYSize}\"");
       
@@ -113,7 +113,7 @@ namespace DeviceCamera.ImageWriters
               $"<OME UUID=\"urn:uuid:{this.omeXmlGuid}\" xmlns=\"http://www.openmicroscopy.org/Schemas/OME/2016-06\" " +
                 "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.openmicroscopy.org/Schemas/OME/2016-06 " +
                 "http://www.openmicroscopy.org/Schemas/OME/2016-06/ome.xsd\">\r\n" +
-              $"<Image ID=\"Image:1\" Name=\"{name}\">{new String(' ', 100 - name.Length)}\r\n" +
+              $"<Image ID=\"Image:1\" Name=\"{System.Security.SecurityElement.Escape(name)}\">\r\n" +
               $"{pixels}\r\n" +
               $"{String.Join("\r\n", channelInfoList)}\r\n" +
               $"{closePixels}\r\n" +
@@ -129,7 +129,7 @@ namespace DeviceCamera.ImageWriters
                     stream.Write(bytes, 0, bytes.Length);
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 return "Could not create ome-tiff companion file.";
             }
@@ -161,7 +161,7 @@ namespace DeviceCamera.ImageWriters
                     stream.Read(bytes, 0, bytes.Length);
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 return "Could not read ome-tiff companion file.";
             }
@@ -232,7 +232,7 @@ namespace DeviceCamera.ImageWriters
 
             // FirstT is zero-based, so the time point is taken as 1-based: time point 3 gives
             // FirstT="2" and SizeT="3".
-            String imageEnd = FormattableString.Invariant($"        <TiffData FirstT=\"{timePoint - 1}\" FirstC=\"{channelIndex}\" FirstZ=\"0\" IFD=\"0\" PlaneCount=\"{planes}\"><UUID FileName=\"{tiffFileName}\">urn:uuid:{tiffFileGuid}</UUID></TiffData>\r\n") +
+            String imageEnd = FormattableString.Invariant($"        <TiffData FirstT=\"{timePoint - 1}\" FirstC=\"{channelIndex}\" FirstZ=\"0\" IFD=\"0\" PlaneCount=\"{planes}\"><UUID FileName=\"{System.Security.SecurityElement.Escape(tiffFileName)}\">urn:uuid:{tiffFileGuid}</UUID></TiffData>\r\n") +
                                "    </Pixels>\r\n" +
                                "</Image>\r\n" +
                                "</OME>";
@@ -244,14 +244,19 @@ namespace DeviceCamera.ImageWriters
             Int32 imageEndBytes = -31;
             Byte[] imageEndArray = System.Text.Encoding.UTF8.GetBytes(imageEnd);
 
-            // Fixed byte offset of SizeT="0" in the header; it is only valid because of the
-            // 100-character name padding. A wider SizeT value such as "10" overwrites the bytes
-            // that follow.
-            Int32 sizeTBytes = 497;
+            // SizeT follows the image name, whose byte length varies, so its byte offset is looked
+            // up in the file; ASCII decoding keeps one character per byte. A wider SizeT value
+            // such as "10" takes one of the spaces that follow it.
             Byte[] sizeTArray = System.Text.Encoding.UTF8.GetBytes(sizeT);
 
             try
             {
+                Int32 sizeTBytes = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(this.omeXmlFilePath)).IndexOf("SizeT=\"", StringComparison.Ordinal);
+                if (sizeTBytes < 0)
+                {
+                    return "Could not write into ome-tiff companion file.";
+                }
+
                 using (Stream stream = new FileStream(this.omeXmlFilePath, FileMode.Open, FileAccess.Write))
                 {
                     stream.Seek(sizeTBytes, SeekOrigin.Begin);
@@ -263,7 +268,7 @@ namespace DeviceCamera.ImageWriters
                     stream.Write(imageEndArray, 0, imageEndArray.Length);
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 return "Could not write into ome-tiff companion file.";
             }

@@ -66,8 +66,7 @@ namespace DeviceCamera.ImageWriters
                 channelPaths.Add(Path.Combine(path, createDir));
             }
 
-            // A failure here returns with channelPaths already filled and initialized still false;
-            // FinalizeWriting clears the lists before another try.
+            // A failure here clears the lists again, so another try starts afresh.
             foreach (var channelPath in channelPaths)
             {
                 try
@@ -76,6 +75,7 @@ namespace DeviceCamera.ImageWriters
                 }
                 catch
                 {
+                    FinalizeWriting();
                     return "Could not write image. Could not create directory '" + channelPath + "'.";
                 }
             }
@@ -127,6 +127,11 @@ namespace DeviceCamera.ImageWriters
             // affects only this plane.
             using (var tiffImage = Tiff.Open(filePath, "w"))
             {
+                if (tiffImage == null)
+                {
+                    return "Could not open file '" + filePath + "' for writing.";
+                }
+
                 tiffImage.SetField(TiffTag.IMAGEWIDTH, width);
                 tiffImage.SetField(TiffTag.IMAGELENGTH, height);
                 tiffImage.SetField(TiffTag.SAMPLESPERPIXEL, 1);

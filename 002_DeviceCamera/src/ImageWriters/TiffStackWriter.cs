@@ -71,9 +71,7 @@ namespace DeviceCamera.ImageWriters
                 channelPaths.Add(Path.Combine(path, createDir));
             }
 
-            // A failure here returns early with channelPaths already filled and initialized still
-            // false, so FinalizeWriting is needed before another InitializeWriting to clear the
-            // lists.
+            // A failure here finalizes the lists again, so another InitializeWriting starts afresh.
             foreach (var channelPath in channelPaths)
             {
                 try
@@ -82,6 +80,7 @@ namespace DeviceCamera.ImageWriters
                 }
                 catch
                 {
+                    FinalizeWriting();
                     return "Could not write image. Could not create directory '" + channelPath + "'.";
                 }
 
@@ -93,6 +92,7 @@ namespace DeviceCamera.ImageWriters
                     }
                     catch
                     {
+                        FinalizeWriting();
                         return "Could not write image. Could not create directory '" + channelPath + "_max'.";
                     }
                 }
@@ -112,12 +112,9 @@ namespace DeviceCamera.ImageWriters
 
                 if (image == null)
                 {
-                    // Files opened for earlier channels are closed before returning, so a failed
-                    // open leaves no handle held.
-                    foreach (var openImage in channelTiffFiles)
-                    {
-                        openImage.Close();
-                    }
+                    // Files opened for earlier channels are closed and the lists cleared before
+                    // returning, so a failed open leaves no handle held.
+                    FinalizeWriting();
 
                     return "Could not open file '" + filePath + "' for writing.";
                 }
@@ -215,28 +212,35 @@ namespace DeviceCamera.ImageWriters
 
         public string FinalizeWriting()
         {
-            // Projections are saved before the stacks are closed; this runs while channelNames and
-            // channelPaths still hold this run's values.
-            if (project)
+            // Projections of an initialized run are saved before the stacks are closed, while
+            // channelNames and channelPaths still hold this run's values. The stacks are closed
+            // whatever happens there.
+            string error = null;
+            try
             {
-                SaveMaxProjections();
+                if (project && initialized)
+                {
+                    error = SaveMaxProjections();
+                }
+            }
+            finally
+            {
+                foreach (var image in channelTiffFiles)
+                {
+                    image.Close();
+                    image.Dispose();
+                }
+
+                // Clearing the lists and resetting initialized lets the same instance be
+                // initialized again for the next time point.
+                channelPaths.Clear();
+                channelTiffFiles.Clear();
+                channelImageCount.Clear();
+                channelMaxProjections.Clear();
+                initialized = false;
             }
 
-            foreach (var image in channelTiffFiles)
-            {
-                image.Close();
-                image.Dispose();
-            }
-
-            // Clearing the lists and resetting initialized lets the same instance be initialized
-            // again for the next time point.
-            channelPaths.Clear();
-            channelTiffFiles.Clear();
-            channelImageCount.Clear();
-            channelMaxProjections.Clear();
-            initialized = false;
-
-            return null;
+            return error;
         }
 
         public string AbortWriting()
@@ -328,9 +332,9 @@ namespace DeviceCamera.ImageWriters
 
         /// <summary>
         /// Writes each channel's accumulated maximum as a single-page, uncompressed TIFF with the
-        /// same name as its stack, inside the "_max" folder.
+        /// same name as its stack, inside the "_max" folder. Returns an error message or null.
         /// </summary>
-        private void SaveMaxProjections()
+        private string SaveMaxProjections()
         {
             for (int channel = 0; channel < channelNames.Count; channel++)
             {
@@ -338,6 +342,11 @@ namespace DeviceCamera.ImageWriters
                 var filePath = Path.Combine(channelPaths[channel] + "_max", fileName + ".tif");
                 using (var image = Tiff.Open(filePath, "w"))
                 {
+                    if (image == null)
+                    {
+                        return "Could not open file '" + filePath + "' for writing.";
+                    }
+
                     image.SetField(TiffTag.IMAGEWIDTH, width);
                     image.SetField(TiffTag.IMAGELENGTH, height);
                     image.SetField(TiffTag.SAMPLESPERPIXEL, 1);
@@ -356,6 +365,8 @@ namespace DeviceCamera.ImageWriters
                     image.Close();
                 }
             }
+
+            return null;
         }
 
         #endregion

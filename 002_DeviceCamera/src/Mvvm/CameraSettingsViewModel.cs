@@ -32,10 +32,10 @@ namespace DeviceCamera.Mvvm
             this.aoiWidth = Convert.ToString(cameraSettingsModel.AOIWidth);
             this.aoiHeight = Convert.ToString(cameraSettingsModel.AOIHeight);
             this.magFactor = cameraSettingsModel.MagFactor.ToString("F2");
-            // Only the AOI fields are validated and can block SaveCommand; MagFactor is parsed on
-            // Save without a registered check.
+            // Each field is validated and can block SaveCommand, so Save parses only valid text.
             this.RegisterProperty(nameof(AOIWidth), ValidateAOIWidth, new List<ViewModelCommand> { SaveCommand });
             this.RegisterProperty(nameof(AOIHeight), ValidateAOIHeight, new List<ViewModelCommand> { SaveCommand });
+            this.RegisterProperty(nameof(MagFactor), ValidateMagFactor, new List<ViewModelCommand> { SaveCommand });
         }
 
         public string AOIWidth
@@ -131,6 +131,11 @@ namespace DeviceCamera.Mvvm
             }
 
             return null;
+        }
+
+        private string ValidateMagFactor()
+        {
+            return Number.TryParseDouble(magFactor, out _) ? null : "Value must be numeric.";
         }
 
         private void ResetProperties()

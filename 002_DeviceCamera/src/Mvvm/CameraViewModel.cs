@@ -80,9 +80,9 @@ namespace DeviceCamera.Mvvm
             this.OffsetYDownCommand = new ViewModelCommand(OffsetYDown);
             this.SaveCameraOffsetCommand = new ViewModelCommand(SaveCameraOffset);
 
-            // Blank until the first Update reads the device, because a null stored value differs
-            // from a device reading.
-            this.sensorTemperature = "";
+            // Unknown until the first Update reads a value from the device; a null reading keeps
+            // it.
+            this.sensorTemperature = "Unknown";
             this.sensorTemperatureDevice = null;
         }
 

@@ -144,13 +144,11 @@ namespace DeviceCamera.Mvvm
                 if (Metadata == null || !Metadata.TimeInterval.HasValue)
                     return "N/A";
                 // Example: 135.2 s gives 15.2 s remainder and 2 whole minutes, shown as "2min
-                // 15.2s".
-                double seconds = Metadata.TimeInterval.Value % 60;
-                string interval = seconds.ToString("N1") + "s";
-                // The threshold is 60.05 rather than 60 so values that round to "60.0s" with N1
-                // are not shown as "0min 60.0s"... values from 60.05 up get the minute prefix.
-                if (Metadata.TimeInterval >= 60.05)
-                    interval = ((int)Metadata.TimeInterval.Value / 60).ToString() + "min " + interval;
+                // 15.2s". The interval is rounded to tenths first, so 59.97 s shows as "1min 0.0s".
+                double total = Math.Round(Metadata.TimeInterval.Value, 1);
+                string interval = (total % 60).ToString("N1") + "s";
+                if (total >= 60)
+                    interval = ((int)total / 60).ToString() + "min " + interval;
                 return interval;
             }
         }
@@ -288,8 +286,9 @@ namespace DeviceCamera.Mvvm
 
         public void ShowPixelInfo(double mouseX, double mouseY)
         {
-            // Outside the image the previous coordinates stay shown; nothing is hidden here.
-            if (mouseX < 0 || mouseY < 0 ||
+            // Outside the image, or before any image, the previous coordinates stay shown;
+            // nothing is hidden here.
+            if (_imageSize == null || mouseX < 0 || mouseY < 0 ||
                 mouseX >= _imageSize.Width ||
                 mouseY >= _imageSize.Height)
                 return;

@@ -338,11 +338,11 @@ namespace DeviceCamera.Mvvm
             {
                 lock (_computeLock)
                 {
-                    // Published even after a failure; the length then differs only if the size
-                    // check threw, and UpdateBitmapImage rejects a mismatched length.
+                    // A frame larger than the buffer is not published, so the bitmap is never
+                    // written from a buffer too small for it.
                     _imageDataLength = length;
                     _updatedStats = updatedStats;
-                    _imageDataChanged = true;
+                    _imageDataChanged = length <= _imageData.Length;
                     _isComputingImageData = false;
                 }
             }

@@ -42,12 +42,12 @@ namespace DeviceCamera.Mvvm
                 / _imageBufferDisplay.ViewTransform.Zoom * _imageBufferDisplay.Metadata.VoxelXSize;
             // Power of ten at or below maxWidth; for 50 it is 10, so 5 times 10 = 50 fails the
             // strict check and 2 times 10 = 20 µm is chosen.
-            var octaveMaxWidth = (int)Math.Pow(10, Math.Floor(Math.Log10(maxWidth)));
+            var octaveMaxWidth = Math.Pow(10, Math.Floor(Math.Log10(maxWidth)));
             foreach (var multiple in AcceptableMultiples)
             {
                 var lower = multiple * octaveMaxWidth;
                 // Strict comparison: a maxWidth that is exactly a round value still picks the next
-                // smaller multiple. Below 1 µm the int cast gives 0 and the bar is not updated.
+                // smaller multiple. Below 1 µm the bar takes fractions, e.g. 0.5 µm.
                 if (lower < maxWidth)
                 {
                     Text = $"{lower}μm";

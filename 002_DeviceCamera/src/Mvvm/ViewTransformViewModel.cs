@@ -114,6 +114,11 @@ namespace DeviceCamera.Mvvm
                 var newOffsetY = OffsetY + (CanvasSize.Item2 - oldCanvasSize.Item2) / 2;
                 SetTransform(Zoom, newOffsetX, newOffsetY);
             }
+            else
+            {
+                // The first canvas size fits an image whose size came before it.
+                ZoomFit();
+            }
         }
 
         public void UpdateImageSize(int imageWidth, int imageHeight)
