@@ -163,14 +163,23 @@ namespace Tests
         public void SerialDriverTurnsTheWheelItsFileDescribes()
         {
             string driverFile = Path.Combine(dir, "Serial_Driver.json");
-            File.WriteAllText(driverFile, "{\"DriverType\":\"SerialFilterWheelDriver\",\"VIDs\":[\"1234\"],\"PIDs\":[\"5678\"],\"SNs\":[\"FW\"]," +
+            string settings = "{\"DriverType\":\"SerialFilterWheelDriver\",\"VIDs\":[\"1234\"],\"PIDs\":[\"5678\"],\"SNs\":[\"FW\"]," +
                 "\"COM\":\"" + Path.Combine(dir, "ttyWheel") + "\",\"BaudRate\":9600,\"ReadTimeout\":1000,\"MoveCommandPrefix\":\"MOVE \"," +
-                "\"MoveCommandSuffix\":\"\\r\",\"MoveCommandResponse\":\"OK\\r\\n\",\"GetPositionCommand\":\"POS?\\r\",\"Echo\":true}");
+                "\"MoveCommandSuffix\":\"\\r\",\"MoveCommandResponse\":\"OK\\r\\n\",\"GetPositionCommand\":\"POS?\\r\",\"Echo\":true}";
+            File.WriteAllText(driverFile, settings);
             using (var wheel = new StandIn("serialfilterwheel/serialfilterwheel.py", driverFile))
             {
                 Assert.Equal("Received an error response from filter wheel.", MoveByName(new SerialFilterWheelDriver(dir, "Serial_Driver.json")));
                 Assert.True(wheel.Received("position 3"));
                 Assert.True(wheel.Received("position 2"));
+
+                // A position query the wheel does not know goes unanswered until the read times out.
+                File.WriteAllText(Path.Combine(dir, "Silent_Driver.json"), settings.Replace("POS?", "WHERE?").Replace("\"Echo\":true", "\"Echo\":false"));
+                var silent = new SerialFilterWheelDriver(dir, "Silent_Driver.json");
+                Assert.Null(silent.Connect().CommandError);
+                Assert.Equal("Device communication error.", silent.GetPosition(out int position).DeviceError);
+                Assert.Equal(-1, position);
+                silent.Disconnect();
             }
         }
 

@@ -81,6 +81,7 @@ namespace DeviceFilterWheel.Drivers
                     catch (SocketException)
                     {
                         string error = "Can not connect to the MAC6000 filter wheel controller at IP address " + settings.IPAddress + ".";
+                        socket.Close();
                         return new DriverResult(error, error);
                     }
 

@@ -208,8 +208,15 @@ namespace DeviceFilterWheel.Drivers
             // Two bytes are always read, so a single-digit reply must still be followed by one
             // more byte. ASCII '1','2' gives 12, and '7' followed by a non-digit gives 7.
             byte hex1, hex2;
-            hex1 = (byte)serialPort.ReadByte();
-            hex2 = (byte)serialPort.ReadByte();
+            try
+            {
+                hex1 = (byte)serialPort.ReadByte();
+                hex2 = (byte)serialPort.ReadByte();
+            }
+            catch (Exception)
+            {
+                return new DriverResult("Could not move filter wheel to the specified position.", "Device communication error.");
+            }
             if(hex1 < 48 || hex1 > 57)
             {
                 return new DriverResult("Received an error response from filter wheel.");

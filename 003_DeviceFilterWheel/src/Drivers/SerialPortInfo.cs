@@ -51,14 +51,20 @@ namespace DeviceFilterWheel.Drivers
             // than an exception.
             try
             {
-                ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("root\\CIMV2", query);
-                foreach (ManagementObject mo in moSearcher.Get())
+                using (ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("root\\CIMV2", query))
+                using (ManagementObjectCollection moCollection = moSearcher.Get())
                 {
-                    SerialPortInfo info = GetSerialPortInfo(mo);
-                    // Devices without a USB VID/PID or without a "(COMx)" suffix in their name are
-                    // skipped.
-                    if (info != null)
-                        serialPortList.Add(info);
+                    foreach (ManagementObject mo in moCollection)
+                    {
+                        using (mo)
+                        {
+                            SerialPortInfo info = GetSerialPortInfo(mo);
+                            // Devices without a USB VID/PID or without a "(COMx)" suffix in their
+                            // name are skipped.
+                            if (info != null)
+                                serialPortList.Add(info);
+                        }
+                    }
                 }
             }
             catch (ManagementException)
