@@ -14,10 +14,10 @@ namespace Tests
     public sealed class IlluminationTests : IDisposable
     {
         private readonly IlluminationModuleDevice device;
+        private readonly string dir = TestFolder.Create();
 
         public IlluminationTests()
         {
-            string dir = TestFolder.Create();
             File.WriteAllText(Path.Combine(dir, "Lightsheet_Driver.json"), "{\"DriverType\":\"SoftwareIlluminationModuleDriver\",\"BranchCount\":2,\"Delay\":0}");
             File.WriteAllText(Path.Combine(dir, "Lightsheet_Device.json"), @"{
                 ""StageXYZDeviceName"": ""Stage"", ""ShowTranslationY"": true, ""SetMode"": ""BeforeStack"", ""SetLabel"": ""Sheet"",
@@ -79,6 +79,11 @@ namespace Tests
             // Without SetDevice only the preset changes.
             Assert.True((bool)Execute("{\"CommandName\":\"IlluminationSet\",\"Name\":\"Right\",\"TranslationY\":9}")["Success"]);
             Assert.Equal(9, device.IlluminationSettings.GetItem("Right").TranslationY);
+            Assert.Equal("Left", device.CurrentSettings);
+
+            // A user settings file without a preset leaves the module as it is.
+            File.WriteAllText(Path.Combine(dir, "Lightsheet_DeviceSettings.json"), "{\"IlluminationSettings\":null}");
+            Assert.Null(device.LoadUserSettings(dir));
             Assert.Equal("Left", device.CurrentSettings);
 
             Assert.Equal("Illumination setting 'None' does not exist.",

@@ -7,7 +7,7 @@ namespace DeviceIlluminationModule.Devices
     /// </summary>
     public class DeviceUserSettings
     {
-        [JsonRequired]
+        [JsonProperty(Required = Required.AllowNull)]
         public string IlluminationSettings { get; set; } // name of settings (or null)
     }
 }

@@ -231,6 +231,10 @@ namespace DeviceIlluminationModule.Devices
             if (error != null)
                 return "Could not read user settings file '" + Name + "_DeviceSettings.json'. " + error;
 
+            // A null preset name leaves the module as it is.
+            if (deviceUserSettings.IlluminationSettings == null)
+                return null;
+
             var e = Set(deviceUserSettings.IlluminationSettings);
             if (e.CommandError != null)
                 return "Could not set illumination device to settings '" + deviceUserSettings.IlluminationSettings + "'. " + e.CommandError;
