@@ -25,7 +25,7 @@ namespace Tests
                 ""ImagingPositionX"": 100, ""ImagingPositionY"": 200, ""ImagingPositionZ"": 30, ""ImagingPositionMoveOrder"": ""ZXY"",
                 ""LoadPositionX"": 0, ""LoadPositionY"": 0, ""LoadPositionZ"": 0, ""LoadPositionMoveOrder"": ""ZXY"",
                 ""PositionXLimit"": [-1000, 1000], ""PositionYLimit"": [-1000, 1000], ""PositionZLimit"": [0, 500],
-                ""StackDirection"": -1 }");
+                ""StackDirection"": 1 }");
             File.WriteAllText(Path.Combine(dir, "Stage_PositionSettings.json"),
                 "[{\"Name\":\"Well 1\",\"PositionX\":10,\"PositionY\":20,\"PositionZ\":100,\"SkipPosition\":false}," +
                 "{\"Name\":\"Well 2\",\"PositionX\":300,\"PositionY\":20,\"PositionZ\":50,\"SkipPosition\":false}]");
@@ -71,9 +71,9 @@ namespace Tests
             Assert.Equal(new double[] { 300, -40, 50 }, DriverPosition());
             Assert.Equal("Well 2", stage.CurrentPosition);
 
-            // Plane 1 of a 5-plane stack of 2 µm steps lies 4 µm below the centre with StackDirection -1.
+            // Plane 1 of a 5-plane stack of 2 µm steps lies 4 µm above the centre with StackDirection 1.
             Assert.True((bool)Execute("{\"CommandName\":\"Move\",\"Name\":\"Well 1\",\"ZStackName\":\"Stack 1\",\"Plane\":1}")["Success"]);
-            Assert.Equal(new double[] { 10, 20, 96 }, DriverPosition());
+            Assert.Equal(new double[] { 10, 20, 104 }, DriverPosition());
             Assert.Equal(1, stage.CurrentPlane);
 
             var unknown = Execute("{\"CommandName\":\"Rotate\"}");
@@ -90,13 +90,13 @@ namespace Tests
 
             // The offset is subtracted; Z follows StackDirection.
             Assert.Null(stage.Move("Well 1", null, null, new System.Collections.Generic.List<double> { 1, 2, 3 }).CommandError);
-            Assert.Equal(new double[] { 9, 18, 103 }, DriverPosition());
+            Assert.Equal(new double[] { 9, 18, 97 }, DriverPosition());
 
             Assert.Null(stage.MoveZ("Well 1", "Stack 1", 5).CommandError);
-            Assert.Equal(104, DriverPosition()[2]);
+            Assert.Equal(96, DriverPosition()[2]);
             Assert.Null(stage.BeginMoveZ("Well 1", "Stack 1", 2).CommandError);
             Assert.Null(stage.WaitReady().CommandError);
-            Assert.Equal(new double[] { 9, 18, 98 }, DriverPosition());
+            Assert.Equal(new double[] { 9, 18, 102 }, DriverPosition());
 
             Assert.Null(stage.MoveImaging().CommandError);
             Assert.Equal(new double[] { 100, 200, 30 }, DriverPosition());
@@ -104,6 +104,28 @@ namespace Tests
 
             Assert.Equal("Well 2", stage.GetClosestPosition(290, 25, out double distance));
             Assert.Equal(Math.Sqrt(125), distance, 6);
+        }
+
+        [Fact]
+        public void UpdateKeepsThePlaneOnlyWhileZStaysOnIt()
+        {
+            // The move to the stack's bottom runs in the background.
+            Assert.Null(stage.BeginMoveBottom("Well 1", "Stack 1").CommandError);
+            Assert.Equal("Device 'Stage' is busy.", stage.BeginMoveImaging().CommandError);
+            Assert.Null(stage.WaitReady().CommandError);
+            Assert.Equal(new double[] { 10, 20, 104 }, DriverPosition());
+
+            // Polling keeps plane 1 while Z stays within 0.3 µm of it.
+            driver.MoveZ(104.1);
+            Assert.True(SpinWait.SpinUntil(() => stage.CurrentPositionZ == 104.1, 5000));
+            Thread.Sleep(300);
+            Assert.Equal(1, stage.CurrentPlane);
+
+            // Z moved away: the stage is still at the position, no longer on the plane.
+            driver.MoveZ(50);
+            Assert.True(SpinWait.SpinUntil(() => stage.CurrentZStack == null, 5000));
+            Assert.Null(stage.CurrentPlane);
+            Assert.Equal("Well 1", stage.CurrentPosition);
         }
 
         [Fact]

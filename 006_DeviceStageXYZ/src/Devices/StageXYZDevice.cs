@@ -186,8 +186,8 @@ namespace DeviceStageXYZ.Devices
 				plane = this.CurrentPlane;
 			}
 			if (position != null) {
-				// Only the first item of the result is read here. The z-stack and plane are kept
-				// or dropped together with the position.
+				// The position is kept while X and Y match it, and the z-stack and plane while Z
+				// matches the plane too.
 				var res = this.CoordinatesAtPositionZStack(x, y, z, position, zStack, plane);
 				if (res.Item1) {
 					this.CurrentPosition = position;
@@ -195,7 +195,7 @@ namespace DeviceStageXYZ.Devices
 				else {
 					this.CurrentPosition = null;
 				}
-				if (res.Item1) {
+				if (res.Item2) {
 					this.CurrentZStack = zStack;
 					this.CurrentPlane = plane;
 				}
@@ -373,9 +373,11 @@ namespace DeviceStageXYZ.Devices
 				cameraZ = position.PositionZ;
 			}
 			else {
-				// Planes are centred on the position Z and spaced by Step. Example: PositionZ 100,
-				// Planes 5, Step 2 gives plane 1 at 96 and plane 5 at 104.
-				cameraZ = position.PositionZ - (zStack.Planes - 1) * zStack.Step / 2 + (plane.Value - 1) * zStack.Step;
+				// The plane formula of DeviceMove: planes are centred on the position Z, spaced by
+				// Step, and StackDirection decides which end plane 1 lies at. Example: PositionZ
+				// 100, Planes 5, Step 2, StackDirection 1 gives plane 1 at 104 and plane 5 at 96.
+				cameraZ = position.PositionZ + this.settings.StackDirection * (
+					(zStack.Planes - 1) * zStack.Step / 2 - (plane.Value - 1) * zStack.Step);
 			}
 
 			// The XY offset of the last move is applied so a shifted move still matches its own
@@ -466,12 +468,12 @@ namespace DeviceStageXYZ.Devices
 			// With StackDirection 1 the last plane is used here, and with any other value plane 1
 			// is used.
 			if (this.settings.StackDirection == 1) {
-				return base.InvokeDeviceCommand<DeviceResult>(() => {
+				return base.BeginInvokeDeviceCommand<DeviceResult>(() => {
 					return this.DeviceMove(position, zstack, zStackSettings.Planes);
 				}, "MoveTop");
 			}
 			else {
-				return base.InvokeDeviceCommand<DeviceResult>(() => {
+				return base.BeginInvokeDeviceCommand<DeviceResult>(() => {
 					return this.DeviceMove(position, zstack, 1);
 				}, "MoveTop");
 			}
@@ -485,12 +487,12 @@ namespace DeviceStageXYZ.Devices
 			// This picks the opposite end of the stack from BeginMoveTop for the same
 			// StackDirection.
 			if (this.settings.StackDirection == 1) {
-				return base.InvokeDeviceCommand<DeviceResult>(() => {
+				return base.BeginInvokeDeviceCommand<DeviceResult>(() => {
 					return this.DeviceMove(position, zstack, 1);
 				}, "MoveBottom");
 			}
 			else {
-				return base.InvokeDeviceCommand<DeviceResult>(() => {
+				return base.BeginInvokeDeviceCommand<DeviceResult>(() => {
 					return this.DeviceMove(position, zstack, zStackSettings.Planes);
 				}, "MoveBottom");
 			}
