@@ -91,7 +91,9 @@ namespace Tests
             Assert.Equal("Preset 1", collection.GetUniqueName());
 
             string saved = Path.Combine(dir, "saved.json");
-            collection.SaveItemsToJsonFile(saved);
+            Assert.Null(collection.SaveItemsToJsonFile(saved));
+            // A file that can not be written is reported.
+            Assert.NotNull(collection.SaveItemsToJsonFile(Path.Combine(dir, "missing", "saved.json")));
             var reloaded = new DeviceSettingsCollection<DeviceSettingsModel>("Preset");
             reloaded.LoadItemsFromJsonFile(saved);
             Assert.Equal(new[] { "A", "B" }, reloaded.GetSettingsNames());

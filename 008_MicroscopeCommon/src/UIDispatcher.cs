@@ -25,6 +25,8 @@ namespace MicroscopeCommon
 
         private static string status;
 
+        private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
+
 
         //========================================================================================
         // Public methods
@@ -121,8 +123,16 @@ namespace MicroscopeCommon
                 // queued.
                 if (commandQueue.TryTake(out command, 200))
                 {
-                    // Execute command on WPF application dispatcher
-                    Application.Current.Dispatcher.Invoke(command.Item1);
+                    // Execute command on WPF application dispatcher. A failing command is logged
+                    // and does not end this thread.
+                    try
+                    {
+                        Application.Current.Dispatcher.Invoke(command.Item1);
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex, "Command queued on the UI dispatcher failed.");
+                    }
 
                     // Reset timeouts counter
                     timeouts = 0;

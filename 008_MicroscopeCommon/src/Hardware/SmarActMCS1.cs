@@ -232,10 +232,18 @@ namespace MicroscopeCommon.Hardware
 
             int nrReceivedbytes = 0;
             byte[] bytes = new byte[100];
-            // Keeps resending the request until a reply of at least 4 bytes arrives. Short or
-            // empty replies can come late because of the hold time.
+            // Resends the request until a reply of at least 4 bytes arrives, three times at most.
+            // Short or empty replies can come late because of the hold time.
+            int attempts = 0;
             while (nrReceivedbytes < 4)
             {
+                if (attempts++ == 3)
+                {
+                    connection.Disconnect();
+                    connected = false;
+                    return false;
+                }
+
                 // Include successive ones which can be delayed due to hold time
                 connection.Send(request);
                 nrReceivedbytes = connection.ReceiveCount(bytes, Utils.LF, 45000);
@@ -272,12 +280,11 @@ namespace MicroscopeCommon.Hardware
             // Read response from MCS controller
             byte[] bytes = new byte[100];
             connection.Receive(bytes, Utils.LF, 45000);
-            // The reply is only rejected when all four bytes differ, because the checks are joined
-            // with &&.
+            // The reply is rejected when any of the four bytes differs.
             if (bytes[1] != 80
-                && bytes[2] != 80
-                && bytes[3] != 75
-                && bytes[4] != 48 + channel)
+                || bytes[2] != 80
+                || bytes[3] != 75
+                || bytes[4] != 48 + channel)
             {
                 connection.Disconnect();
                 connected = false;

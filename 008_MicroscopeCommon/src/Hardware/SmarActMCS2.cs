@@ -367,10 +367,10 @@ namespace MicroscopeCommon.Hardware
 
         private void FlushEvents()
         {
-            uint type = 0;
+            uint type = SmarActCTL.ERROR_NONE;
             // A zero-timeout wait returns a timeout once the queue is empty. Any other error code
-            // keeps the loop running.
-            while (type != SmarActCTL.ERROR_TIMEOUT)
+            // ends the loop as well.
+            while (type == SmarActCTL.ERROR_NONE)
             {
                 uint eventType;
                 uint eventArg;

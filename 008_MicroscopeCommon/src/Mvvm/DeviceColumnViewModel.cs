@@ -100,7 +100,7 @@ namespace MicroscopeCommon.Mvvm
         /// <summary>
         /// With nothing selected this does nothing. After deleting, the item now at the same index
         /// is selected; if the last item was deleted, the new last item is selected. Deleting the
-        /// only item keeps the old selection.
+        /// only item clears the selection.
         /// </summary>
         public void DeleteSettings()
         {
@@ -117,6 +117,10 @@ namespace MicroscopeCommon.Mvvm
                 else if (DeviceSettingsCollection.Count > 0)
                 {
                     SelectedSettingsModel = DeviceSettingsCollection.Last();
+                }
+                else
+                {
+                    SelectedSettingsModel = null;
                 }
             }
         }
@@ -174,7 +178,11 @@ namespace MicroscopeCommon.Mvvm
 
             if (dialog.ShowDialog() == true)
             {
-                deviceSettingsCollection.SaveItemsToJsonFile(dialog.FileName);
+                string error = deviceSettingsCollection.SaveItemsToJsonFile(dialog.FileName);
+                if (error != null)
+                {
+                    System.Windows.MessageBox.Show(error, "Microscope Control Software", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                }
             }
         }
 

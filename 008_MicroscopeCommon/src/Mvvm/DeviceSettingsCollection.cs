@@ -346,11 +346,14 @@ namespace MicroscopeCommon.Mvvm
         /// </summary>
         private void MoveItem(int oldIndex, int newIndex)
         {
-            // Inherited Move method from Collection - do not use Move!
-            // Calling Move method here would cause deadlock since MoveItem function
-            // would be called twice.
-            base.Move(oldIndex, newIndex);
-            namesCollection.Move(oldIndex, newIndex);
+            lock (objectLock)
+            {
+                // Inherited Move method from Collection - do not use Move!
+                // Calling Move method here would cause deadlock since MoveItem function
+                // would be called twice.
+                base.Move(oldIndex, newIndex);
+                namesCollection.Move(oldIndex, newIndex);
+            }
         }
 
         public void Sort(Func<T, double> keySelector)
@@ -541,7 +544,10 @@ namespace MicroscopeCommon.Mvvm
             }
         }
 
-        public void SaveItemsToJsonFile(string fileName)
+        /// <summary>
+        /// Returns null on success, or why the file could not be written.
+        /// </summary>
+        public string SaveItemsToJsonFile(string fileName)
         {
             var settingsList = new List<T>();
             // The items are copied while the lock is held so that file writing happens outside it.
@@ -553,7 +559,7 @@ namespace MicroscopeCommon.Mvvm
                 }
             }
 
-            Json.TrySaveToJsonFile(fileName, settingsList);
+            return Json.TrySaveToJsonFile(fileName, settingsList);
         }
 
         public List<String> GetSettingsNames()

@@ -74,20 +74,29 @@ namespace MicroscopeCommon.Utilities
             // Enable TCP loopback fast path and set send timeout to 500ms.
             byte[] fastPathOption = BitConverter.GetBytes(1);
             // This control code turns on the loopback fast path, as the existing comment says. It
-            // applies only to connections on the same machine.
-            socket.IOControl(-1744830448, fastPathOption, null);            
+            // applies only to connections on the same machine. Where it is refused, the socket is
+            // closed and the connection fails.
+            try
+            {
+                socket.IOControl(-1744830448, fastPathOption, null);
+            }
+            catch (Exception e) when (e is SocketException || e is NotSupportedException)
+            {
+                socket.Close();
+                return false;
+            }
             // This timeout applies only to Send; receives use Poll timeouts instead.
             socket.SendTimeout = 500;
 
             // Try connecting to remote host
             try
             {
-                // If Connect fails, the socket is neither closed nor reused, and a later Connect
-                // builds a new one.
+                // If Connect fails, the socket is closed, and a later Connect builds a new one.
                 socket.Connect(new IPEndPoint(host, port));
             }
             catch (SocketException)
             {
+                socket.Close();
                 return false;
             }
 
