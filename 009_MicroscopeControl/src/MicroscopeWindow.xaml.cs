@@ -90,12 +90,16 @@ namespace MicroscopeControl
                     }
                     else // merge panels
                     {
-                        // After one merge the content is a StackPanel, not a UserControl, so a
-                        // third device on the same tab fails this cast.
-                        var otherDeivceTabItemPanel = (UserControl)deviceTabItem.Content;
-                        var stackPanel = new StackPanel() { Orientation = Orientation.Horizontal };
-                        deviceTabItem.Content = stackPanel;
-                        stackPanel.Children.Add(otherDeivceTabItemPanel);
+                        // After the first merge the content is a StackPanel, and later devices
+                        // on the same tab are added to it.
+                        var stackPanel = deviceTabItem.Content as StackPanel;
+                        if (stackPanel == null)
+                        {
+                            var otherDeivceTabItemPanel = (UserControl)deviceTabItem.Content;
+                            stackPanel = new StackPanel() { Orientation = Orientation.Horizontal };
+                            deviceTabItem.Content = stackPanel;
+                            stackPanel.Children.Add(otherDeivceTabItemPanel);
+                        }
                         var separatorRectangle = new Rectangle() { Style = (Style)this.FindResource("VerticalSeparator") };
                         stackPanel.Children.Add(separatorRectangle);
                         stackPanel.Children.Add(deviceComponent.Panel);
@@ -188,9 +192,8 @@ namespace MicroscopeControl
             }
 
 
-            // Versions are ordered by Build and then Revision only; Major and Minor are not
-            // compared.
-            var sortedVersions = pyMCSScripts.Keys.OrderByDescending(v => v.Build).ThenByDescending(v => v.Revision).ToList();
+            // Versions are ordered newest first, by all their numbers.
+            var sortedVersions = pyMCSScripts.Keys.OrderByDescending(v => v).ToList();
 
             bool isFirst = true;
             bool firstVersionMenuItemExists = false;

@@ -28,7 +28,9 @@ namespace MicroscopeControl.Loader
             string resourceName = "MicroscopeControl.Loader.DeviceList.json";
 
             // The device list is read and parsed again on every call, once for each device loaded.
-            string deviceListString = new StreamReader(thisAssembly.GetManifestResourceStream(resourceName)).ReadToEnd();
+            string deviceListString;
+            using (var reader = new StreamReader(thisAssembly.GetManifestResourceStream(resourceName)))
+                deviceListString = reader.ReadToEnd();
             DeviceList deviceList = Json.LoadFromJsonString<DeviceList>(deviceListString);
 
 
@@ -44,7 +46,7 @@ namespace MicroscopeControl.Loader
             if (errorString != null)
                 return "Can not load the driver of '" + deviceSettings.DeviceLabel + "' device. Driver settings file '" + driverFilePath + "' " + errorString + ".";
 
-            if (!deviceList.Devices.ContainsKey(deviceSettings.DeviceType))
+            if (!deviceList.Devices.ContainsKey(deviceSettings.DeviceType) || !deviceList.ViewModels.ContainsKey(deviceSettings.DeviceType))
                 return "Device type '" + deviceSettings.DeviceType + "' does not exits.";
 
             if (driverType != null && !deviceList.Drivers.ContainsKey(driverType))
@@ -78,8 +80,7 @@ namespace MicroscopeControl.Loader
 
             // create device view model instance
             DeviceViewModel viewModel;
-            // The view model class is looked up by DeviceType, which the Devices check above does
-            // not prove exists in ViewModels.
+            // The view model class is looked up by DeviceType, checked above against ViewModels.
             errorString = TryCreateClassInstance<DeviceViewModel>(deviceList.ViewModels[deviceSettings.DeviceType], out viewModel, device);
             if (errorString != null)
                 return "Loading of internal device components failed. " + errorString;
@@ -133,14 +134,19 @@ namespace MicroscopeControl.Loader
 
             try
             {
-                // Only exceptions thrown inside the constructor are caught; failures such as a
-                // missing matching constructor propagate to the caller.
+                // A class without a matching constructor, or of another type, is reported like an
+                // exception thrown inside the constructor.
                 classInstance = (T)Activator.CreateInstance(theType, args);
             }
             catch (TargetInvocationException e)
             {
                 classInstance = null;
                 return e.InnerException.Message;
+            }
+            catch (Exception e) when (e is MissingMethodException || e is InvalidCastException)
+            {
+                classInstance = null;
+                return e.Message;
             }
 
             return null;

@@ -96,6 +96,9 @@ namespace MicroscopeControl.TCPServer
                     client = null;
                 }
             }
+
+            // The port is freed for the next server.
+            listener.Close();
         }
 
         private void ProcessData(Socket socket)
