@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using MicroscopeCommon.Utilities;
 using MicroscopeControl.Loader;
 using MicroscopeControl.Settings;
@@ -111,6 +112,20 @@ namespace Tests
                 devices.ForEach(d => d.TerminateDeviceThread());
             }
             Assert.Equal(devicesSettings.Count, devices.Count);
+        }
+
+        [Fact]
+        public void DeviceSettingsCopyOnlyBetweenEntriesOfOneDevice()
+        {
+            var target = new DeviceSettingsModel("EMFW1", "Emission 1");
+            var source = new DeviceSettingsModel("EMFW2", "Emission 2") { Settings = "GFP" };
+            Assert.Throws<ArgumentException>(() => target.CopyFrom(source));
+            Assert.Null(target.Settings);
+            // The refused copy left neither model locked.
+            Assert.True(Task.Run(() => { target.Lock(); source.Lock(); source.Unlock(); target.Unlock(); }).Wait(1000));
+
+            target.CopyFrom(new DeviceSettingsModel("EMFW1", "Emission 1") { Settings = "RFP" });
+            Assert.Equal("RFP", target.Settings);
         }
 
         [Fact]

@@ -89,13 +89,14 @@ namespace SchedulerBasic.Mvvm
     /// <param name="deviceSettings">device settings model to be copied from</param>
     public void CopyFrom(DeviceSettingsModel deviceSettings)
     {
+      // Settings may only be copied between entries for the same device; this check runs before
+      // either lock is taken, so a throw leaves neither locked.
+      if (Name != deviceSettings.Name)
+        throw new ArgumentException("Can copy settings only from class with identical Name property", "deviceSettings");
+
       Lock();
       deviceSettings.Lock();
 
-      // Settings may only be copied between entries for the same device; this check runs while
-      // both locks are held, so a throw leaves them locked.
-      if (Name != deviceSettings.Name)
-        throw new ArgumentException("Can copy settings only from class with identical Name property", "deviceSettings");
       Settings = deviceSettings.Settings;
 
       deviceSettings.Unlock();

@@ -104,7 +104,9 @@ namespace SchedulerBasic.Mvvm
             foreach (SettingsModel settingsModel in Settings)
             { clone.Settings.Add(settingsModel.Clone()); }
 
-            clone.SelectedSettings = this.SelectedSettings;
+            // The clone selects its own copy of the selected settings.
+            int selected = Settings.IndexOf(SelectedSettings);
+            clone.SelectedSettings = selected < 0 ? null : clone.Settings[selected];
             clone.Photomanipulation = this.Photomanipulation.Clone();
             Unlock();
             return clone;
@@ -115,8 +117,9 @@ namespace SchedulerBasic.Mvvm
         /// </summary>
         public void CopyFrom(SchedulerModel schedulerModel)
         {
-            // Locks this model and then the source; two threads copying in opposite directions at
-            // once could deadlock.
+            // Locks this model and then the source. Copies run one at a time, so two threads
+            // copying in opposite directions can not each hold one lock and wait for the other.
+            System.Threading.Monitor.Enter(copyLock);
             Lock();
             schedulerModel.Lock();
 
@@ -152,6 +155,7 @@ namespace SchedulerBasic.Mvvm
             // Unlock
             schedulerModel.Unlock();
             Unlock();
+            System.Threading.Monitor.Exit(copyLock);
         }
 
         /// <summary>
@@ -159,6 +163,7 @@ namespace SchedulerBasic.Mvvm
         /// </summary>
         public void CopyChannelPresetsFrom(SchedulerModel schedulerModel)
         {
+            System.Threading.Monitor.Enter(copyLock);
             Lock();
             schedulerModel.Lock();
 
@@ -170,7 +175,13 @@ namespace SchedulerBasic.Mvvm
 
             schedulerModel.Unlock();
             Unlock();
+            System.Threading.Monitor.Exit(copyLock);
         }
+
+        /// <summary>
+        /// Held while one model is copied into another.
+        /// </summary>
+        private static readonly object copyLock = new object();
         #endregion
     }
 }

@@ -250,14 +250,16 @@ namespace SchedulerBasic.Mvvm
             if (result == true)
             {
                 SchedulerModel newModel;
-                // A null result means the load succeeded; on failure the current model is left as
-                // it was.
+                // A null result means the load succeeded; on failure, or when the dialog is
+                // cancelled, the model and the unsaved edits are left as they were.
                 if (Json.TryLoadFromJsonFile(openFileDialog.FileName, out newModel) == null)
-                { schedulerModel.CopyFrom(newModel); }
-            }
+                {
+                    schedulerModel.CopyFrom(newModel);
 
-            // Refresh the view model
-            Cancel();
+                    // Refresh the view model
+                    Cancel();
+                }
+            }
         }
 
         /// <summary>
@@ -275,8 +277,12 @@ namespace SchedulerBasic.Mvvm
             if (saveFileDialog.ShowDialog() == true)
             {                
                 schedulerModel.Lock();
-                Json.TrySaveToJsonFile(saveFileDialog.FileName, schedulerModel);
+                string error = Json.TrySaveToJsonFile(saveFileDialog.FileName, schedulerModel);
                 schedulerModel.Unlock();
+                if (error != null)
+                {
+                    System.Windows.MessageBox.Show(error, "Microscope Control Software", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                }
             }
         }
 

@@ -825,6 +825,7 @@ namespace SchedulerBasic.Scheduler
                 photomanPositionSettings.OffsetZ, out double x, out double y, out double z);
             if (errorMessage != null)
             {
+                photomanPositionSettings.Unlock();
                 return "Could not compute the position with offset. The following error occured: " + errorMessage;
             }
             Tuple<double, double, double> coordinates = Tuple.Create(x, y, z);
@@ -913,6 +914,7 @@ namespace SchedulerBasic.Scheduler
                 {
                     State = SchedulerState.Error(error);
                     Progress = 0.0;
+                    Command = SchedulerCommand.Ready;
                     return;
                 }
             }
@@ -925,6 +927,7 @@ namespace SchedulerBasic.Scheduler
                 {
                     State = SchedulerState.Ready();
                     Progress = 0.0;
+                    Command = SchedulerCommand.Ready;
                     return;
                 }
             }
@@ -943,6 +946,7 @@ namespace SchedulerBasic.Scheduler
                 {
                     State = SchedulerState.Error("Time point " + timePoint + " could not be started on time. Extend time interval to avoid this error.");
                     Progress = 0.0;
+                    Command = SchedulerCommand.Ready;
                     return;
                 }
 
@@ -993,6 +997,7 @@ namespace SchedulerBasic.Scheduler
                 {
                     State = SchedulerState.Error(error);
                     Progress = 0.0;
+                    Command = SchedulerCommand.Ready;
                     return;
                 }
             } while (!ShouldStop(timePoint, schedulerModel));
@@ -1716,8 +1721,12 @@ namespace SchedulerBasic.Scheduler
             foreach (List<int> sequence in channelSequence)
             {
                 // Only the first channel's devices are set, because all channels in a sequence
-                // share DeviceSettings. This result is not checked.
-                SetSettableDevices(settings.Channels[sequence[0]].DeviceSettings, positionName);
+                // share DeviceSettings.
+                errorString = SetSettableDevices(settings.Channels[sequence[0]].DeviceSettings, positionName);
+                if (errorString != null)
+                {
+                    break;
+                }
 
                 if (zStackSettings == null)
                 {
