@@ -144,7 +144,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SecondValveBlockToleratesFiveMissedReplies()
+        public void SecondValveBlockToleratesFiveMissedOrGarbledReplies()
         {
             StartDevices(1000);
             // The driver class is internal: MainWindowViewModel picks it by the settings' name.
@@ -155,7 +155,9 @@ namespace Tests
                 driver.BeginConnect();
                 Assert.True(SpinWait.SpinUntil(() => driver.LidStatus == true, 5000));
 
-                devices.Control("mute 5");
+                // Replies cut short count as missed ones.
+                devices.Control("garble 3");
+                devices.Control("mute 2");
                 driver.SetN2Flow(12.5);
                 Assert.True(SpinWait.SpinUntil(() => driver.FlowN2 == 1250, 15000));
                 Assert.True(driver.Connected);

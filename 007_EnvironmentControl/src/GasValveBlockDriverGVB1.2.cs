@@ -57,7 +57,11 @@ namespace EnvironmentControl
 
                 return;
             }
-            if (!dataReceived)
+            // Reply is semicolon separated; fields 3, 4 and 5 are lid, CO2 flow and N2 flow. A
+            // truncated or corrupted reply counts as a missed one.
+            string[] values = dataReceived ? this.data.Split(';') : new string[0];
+            int flowCO2 = 0, flowN2 = 0;
+            if (values.Length < 6 || !int.TryParse(values[4], out flowCO2) || !int.TryParse(values[5], out flowN2))
             {
                 // Tolerates missed replies: the sixth consecutive miss disconnects, since the
                 // counter only reaches 5 after five misses.
@@ -71,11 +75,9 @@ namespace EnvironmentControl
             }
             this.failureCounterResponse = 0;
 
-            // Reply is semicolon separated; fields 3, 4 and 5 are lid, CO2 flow and N2 flow.
-            string[] values = this.data.Split(';');
             this.LidStatus = values[3] == "1" ? true:false;
-            this.FlowCO2 = int.Parse(values[4]);
-            this.FlowN2 = int.Parse(values[5]);
+            this.FlowCO2 = flowCO2;
+            this.FlowN2 = flowN2;
             
         }
 

@@ -154,6 +154,7 @@ namespace EnvironmentControl
 
         public void Dispose()
         {
+            updateTimer.Stop();
             pidTimer.Stop();
             // Valves are closed before the drivers are disposed, while the port can still send.
             this.driverGasValveBlock.SetCO2Flow(0);

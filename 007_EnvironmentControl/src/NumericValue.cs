@@ -113,15 +113,22 @@ public static class NumericValue
             return false;
         }
 
-        if (hasPlus)
+        // Adding through decimal avoids binary rounding, so "0.1+0.2" gives 0.3 and then passes
+        // the precision check. An operand beyond the decimal range, or not finite, is rejected.
+        try
         {
-            // Adding through decimal avoids binary rounding, so "0.1+0.2" gives 0.3 and then
-            // passes the precision check.
-            convertedValue = (double)((decimal)val1 + (decimal)val2);
+            if (hasPlus)
+            {
+                convertedValue = (double)((decimal)val1 + (decimal)val2);
+            }
+            else
+            {
+                convertedValue = (double)((decimal)val1 - (decimal)val2);
+            }
         }
-        else
+        catch (OverflowException)
         {
-            convertedValue = (double)((decimal)val1 - (decimal)val2);
+            return false;
         }
         return true;
     }

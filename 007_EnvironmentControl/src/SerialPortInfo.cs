@@ -33,16 +33,20 @@ namespace EnvironmentControl
 
             try
             {
-                ManagementObjectCollection moc;
                 // Queries Plug and Play entities of the Ports device class; each carries the
                 // device id and a name ending in "(COMn)".
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4d36e978-e325-11ce-bfc1-08002be10318}\"");
-                moc = mos.Get();
-                foreach (ManagementObject mo in moc)
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4d36e978-e325-11ce-bfc1-08002be10318}\""))
+                using (ManagementObjectCollection moc = mos.Get())
                 {
-                    SerialPortInfo info = ExtractSeialPortInfo(mo);
-                    if (info != null)
-                        serialPortInfoList.Add(info);
+                    foreach (ManagementObject mo in moc)
+                    {
+                        using (mo)
+                        {
+                            SerialPortInfo info = ExtractSeialPortInfo(mo);
+                            if (info != null)
+                                serialPortInfoList.Add(info);
+                        }
+                    }
                 }
             }
             catch (ManagementException)

@@ -17,8 +17,9 @@ LD_PRELOAD to open them. The lines each device understands are the ones the driv
 The chamber (VOLUME ml) is fed with CO2 and N2 at the set flows (FULL_FLOW ml/min at 100 %) and
 exchanges air through its lid (a little when closed, much when open); CO2 and O2 follow from that
 as time passes. Every line a device receives is printed as "NAME < line". Lines on standard input
-control what a user would: "lid open", "lid closed", and "mute N", which makes GVB1.2 miss its
-next N replies. The program ends when standard input closes.
+control what a user would: "lid open", "lid closed", "mute N", which makes GVB1.2 miss its
+next N replies, and "garble N", which cuts its next N replies short. The program ends when
+standard input closes.
 
 Start: python3 stubs/gasdevices/gasdevices.py DIR [VOLUME] [FULL_FLOW]
 """
@@ -123,6 +124,7 @@ class ValveBlock(Device):
 class ValveBlock12(Device):
     count = 0
     mute = 0
+    garble = 0
 
     def answer(self, line):
         parts = line.split()
@@ -131,7 +133,11 @@ class ValveBlock12(Device):
                 self.mute -= 1
                 return None
             self.count += 1
-            return "PV;GVB1.2;%d;%d;%d;%d" % (self.count, self.chamber.lid_closed, self.chamber.flow_co2, self.chamber.flow_n2)
+            reply = "PV;GVB1.2;%d;%d;%d;%d" % (self.count, self.chamber.lid_closed, self.chamber.flow_co2, self.chamber.flow_n2)
+            if self.garble > 0:
+                self.garble -= 1
+                return reply[:len(reply) // 2]
+            return reply
         if len(parts) == 2 and parts[0] in ("FSC", "FSO"):
             try:
                 flow = clamp_flow(float(parts[1]) * 100)
@@ -171,6 +177,8 @@ def main():
                     chamber.lid_closed = words[1] == "closed"
                 elif words[:1] == ["mute"] and len(words) == 2:
                     devices[3].mute = int(words[1])
+                elif words[:1] == ["garble"] and len(words) == 2:
+                    devices[3].garble = int(words[1])
 
 
 if __name__ == "__main__":
